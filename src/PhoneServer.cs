@@ -1184,7 +1184,7 @@ namespace CompanyPhone
             chatVideoOrder.Remove(mediaId);
             // Anyone still waiting is told it is gone, rather than waiting forever.
             foreach (var c in v.Waiting)
-                PhoneNet.ToClient((Op)PhoneOp.MediaGone, w => w.Write(mediaId), c);
+                PhoneNet.ToClient(Op.MediaGoneBc, w => w.Write(mediaId), c);
         }
 
         private static void TrimChatVideos()
