@@ -107,7 +107,7 @@ namespace CompanyPhone
             avatar.rectTransform.sizeDelta = new Vector2(120, 120);
             avatarLetter = UIK.Label(avatar.transform, "?", 54, Color.white, TextAnchor.MiddleCenter, FontStyle.Bold);
             UIK.Fill(avatarLetter.rectTransform);
-            avatarPic = AvatarPic.Attach(avatar);
+            avatarPic = AvatarPic.Attach(avatar, -1);
 
             nameText = UIK.Label(Root, "", 30, UIK.Text, TextAnchor.MiddleCenter, FontStyle.Bold);
             numberText = UIK.Label(Root, "", 20, UIK.Sub, TextAnchor.MiddleCenter);

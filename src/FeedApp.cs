@@ -669,7 +669,7 @@ namespace CompanyPhone
                     // Release the decoded texture when the overlay closes.
                     viewer.gameObject.AddComponent<DestroyOnHide>().Target = tex;
                 }
-                else Destroy(tex);
+                else UnityEngine.Object.Destroy(tex);
             }
         }
 

@@ -89,14 +89,14 @@ namespace CompanyPhone
             Image bar = UIK.Box(header, "InputBar", UIK.Card);
             UIK.BottomRow(bar.rectTransform, 0, 66);
             UIK.Place(UIK.IconBtn(bar.transform, "g_photo", UIK.Card2, UIK.Text, 24, PickMedia).transform, 10, 10, 46, 46);
-            input = PhoneTextField.Create(bar.transform, Loc.Get("msg.placeholder"));
+            input = PhoneTextField.Create(bar.transform, Loc.Get("msg.placeholder"), 17, false);
             input.MaxLength = 300;
             UIK.Fill(input.transform, 64, 10, 64, 10);
             // Both submitting and the send button go through SendTyped, and every edit re-checks
             // mention suggestions.
             input.OnSubmit = _ => SendTyped();
             input.OnChanged = UpdateSuggestions;
-            RectTransform send = UIK.IconBtn(bar.transform, "g_send", UIK.Blue, Color.white, 24, SendTyped).transform;
+            RectTransform send = UIK.IconBtn(bar.transform, "g_send", UIK.Blue, Color.white, 24, SendTyped).transform as RectTransform;
             // Pins the send button to the bar's top-right corner, mirroring the photo button's
             // 10-unit inset on the left.
             send.anchorMin = send.anchorMax = send.pivot = new Vector2(1, 1);

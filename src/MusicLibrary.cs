@@ -86,7 +86,7 @@ namespace CompanyPhone
         /// </summary>
         private static readonly Dictionary<string, (AudioClip clip, float retryAt)> namedClips = new Dictionary<string, (AudioClip, float)>();
 
-        internal static void Refresh(bool force)
+        internal static void Refresh(bool force = false)
         {
             // Real time is used, so the four-second throttle keeps running even when game time is
             // scaled or paused.

@@ -222,7 +222,7 @@ namespace CompanyPhone
             Play2D(PhoneConfig.Silent.Value ? PhoneSynth.Vibrate : PhoneSynth.Notification, mention ? 0.95f : 0.6f);
         }
 
-        internal static void PlayTone(AudioClip clip, bool loop)
+        internal static void PlayTone(AudioClip clip, bool loop = false)
         {
             if ((Object)Instance == null || (Object)clip == null) return;
             AudioSource src = Instance.tone2D;

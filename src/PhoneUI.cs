@@ -1024,7 +1024,7 @@ namespace CompanyPhone
         private const float HudCardH = 88f;
 
         // Newest card goes first; past MaxHudCards the oldest one is reused.
-        internal void ShowHud(NotifyKind kind, string title, string body, Target target, string icon = null, int from = -1)
+        internal void ShowHud(NotifyKind kind, string title, string body, Target target = null, string icon = null, int from = -1)
         {
             HudCard card;
             if (hudCards.Count >= MaxHudCards)
@@ -1235,10 +1235,10 @@ namespace CompanyPhone
                 // the window is 220 tall and about 293 wide.
                 float h = (aspect > 1f ? 220f : 300f) * Mathf.Clamp(PhoneConfig.VideoWindowSize.Value, 0.5f, 2f);
                 float w = h * Mathf.Clamp(aspect, 0.4f, 2.4f);
-                // Auto resolves to top right. BottomRight keeps only right, TopLeft keeps only
+                // TopRight keeps both. BottomRight keeps only right, TopLeft keeps only
                 // top, and any other position falls to bottom left.
-                bool right = pos == PhoneConfig.VideoWindowPos.Auto || pos == PhoneConfig.VideoWindowPos.BottomRight;
-                bool top = pos == PhoneConfig.VideoWindowPos.Auto || pos == PhoneConfig.VideoWindowPos.TopLeft;
+                bool right = pos == PhoneConfig.VideoWindowPos.TopRight || pos == PhoneConfig.VideoWindowPos.BottomRight;
+                bool top = pos == PhoneConfig.VideoWindowPos.TopRight || pos == PhoneConfig.VideoWindowPos.TopLeft;
                 Vector2 anchor = new Vector2(right ? 1f : 0f, top ? 1f : 0f);
                 videoWin.anchorMin = videoWin.anchorMax = anchor;
                 videoWin.pivot = anchor;

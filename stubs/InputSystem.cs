@@ -32,7 +32,11 @@ namespace UnityEngine.InputSystem
             if (releaseNext) { releaseNext = false; Held = false; Up = true; }
         }
     }
-    public sealed class KeyControl : ButtonControl { public Key keyCode { get; internal set; } }
+    public sealed class KeyControl : ButtonControl
+    {
+        public Key keyCode { get; internal set; }
+        public string displayName => keyCode >= Key.Digit1 && keyCode <= Key.Digit0 ? keyCode.ToString().Substring(5) : keyCode.ToString();
+    }
 
     public sealed class Vector2Control
     {

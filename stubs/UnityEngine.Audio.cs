@@ -172,4 +172,9 @@ namespace UnityEngine.Audio
 {
     // Stand-in for Unity's audio mixer group.
     public class AudioMixerGroup : Object { }
+    public class AudioMixer : Object
+    {
+        public readonly List<AudioMixerGroup> Groups = new List<AudioMixerGroup> { new AudioMixerGroup { name = "Master" } };
+        public AudioMixerGroup[] FindMatchingGroups(string subPath) => Groups.FindAll(g => g.name.Contains(subPath)).ToArray();
+    }
 }

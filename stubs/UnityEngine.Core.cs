@@ -98,6 +98,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent);
         public static Object Instantiate(Object original) => CloneObject(original, null);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)CloneObject(original, parent);
 
         private static Object CloneObject(Object original, Transform parent)
         {
@@ -204,6 +205,8 @@ namespace UnityEngine
             Collect(list, includeInactive);
             return list.ToArray();
         }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); Collect(result, includeInactive); }
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => GetComponentsInChildren<Component>(includeInactive).Where(type.IsInstanceOfType).ToArray();
         internal void Collect<T>(List<T> list, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return;
@@ -275,6 +278,8 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => gameObject.GetComponentsInChildren(includeInactive, result);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         internal virtual void OnRemoved() { }
     }

@@ -10,6 +10,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R8 = 63, BGRA32 = 14 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
@@ -141,6 +142,7 @@ namespace UnityEngine
         }
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(new RenderTextureDescriptor(width, height));
         public static RenderTexture GetTemporary(int width, int height, int depth) => GetTemporary(new RenderTextureDescriptor(width, height));
+        public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) => GetTemporary(new RenderTextureDescriptor(width, height));
         public static void ReleaseTemporary(RenderTexture rt) { if (rt != null && !pool.Contains(rt)) pool.Add(rt); }
     }
 
@@ -153,6 +155,15 @@ namespace UnityEngine
             RenderTexture.active = dest;
         }
         public static void Blit(Texture source, RenderTexture dest, Material mat) { Blit(source, dest); }
+        /// <summary>Copies the source area starting at offset and spanning scale (in 0..1 units) onto the whole target.</summary>
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
+        {
+            if (dest == null || source == null) return;
+            for (int y = 0; y < dest.height; y++)
+                for (int x = 0; x < dest.width; x++)
+                    dest.Px[y * dest.width + x] = source.Sample(offset.x + scale.x * (x + 0.5f) / dest.width, offset.y + scale.y * (y + 0.5f) / dest.height);
+            RenderTexture.active = dest;
+        }
         public static void CopyTexture(Texture src, Texture dst) { dst.CopyScaled(src); }
     }
 
@@ -286,6 +297,10 @@ namespace UnityEngine
             var b = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) b.Encapsulate(v); bounds = b;
         }
         public void RecalculateTangents() { }
+        public void SetVertices(List<Vector3> v) { vertices = v.ToArray(); }
+        public void SetNormals(List<Vector3> n) { normals = n.ToArray(); }
+        public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uv = u.ToArray(); }
+        public void SetTriangles(List<int> t, int submesh) { triangles = t.ToArray(); }
         public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
@@ -466,7 +481,21 @@ namespace UnityEngine
         public void Play(string state) { values[StringToHash("state")] = state; }
         public void Update(float dt) { }
         public void Rebind() { values.Clear(); }
+        // The controller's layers, parameters and full-path state hashes, as the host world sets them up.
+        public readonly List<string> Layers = new List<string> { "Base Layer" };
+        public readonly HashSet<int> States = new HashSet<int>();
+        public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
+        private readonly Dictionary<int, int> current = new Dictionary<int, int>();
+        public bool isInitialized => runtimeAnimatorController != null;
+        public int GetLayerIndex(string layerName) => Layers.IndexOf(layerName);
+        public bool HasState(int layerIndex, int stateID) => layerIndex >= 0 && layerIndex < Layers.Count && States.Contains(stateID);
+        public bool IsInTransition(int layerIndex) => false;
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { fullPathHash = current.TryGetValue(layerIndex, out int h) ? h : 0 };
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo();
+        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer) { current[layer] = stateHashName; }
     }
+    public struct AnimatorStateInfo { public int fullPathHash; }
+    public class AnimatorControllerParameter { public string name; }
 
     public class Sprite : Object
     {
@@ -489,6 +518,27 @@ namespace UnityEngine.Rendering
 {
     // Stand-in for Unity's rendering enums.
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+
+    // Stand-in for Unity's GPU readback: the pixels are read at once and handed to the callback.
+    public struct AsyncGPUReadbackRequest
+    {
+        internal byte[] Data;
+        public bool hasError => Data == null;
+        public int width { get; internal set; }
+        public int height { get; internal set; }
+        public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) where T : struct => new Unity.Collections.NativeArray<T>((T[])(object)Data);
+    }
+    public static class AsyncGPUReadback
+    {
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, System.Action<AsyncGPUReadbackRequest> callback)
+        {
+            var t = new Texture2D(src.width, src.height, TextureFormat.RGBA32, false);
+            t.CopyScaled(src);
+            var req = new AsyncGPUReadbackRequest { Data = t.GetRawTextureData(), width = src.width, height = src.height };
+            callback(req);
+            return req;
+        }
+    }
 }
 
 namespace UnityEngine.Rendering.HighDefinition
@@ -505,6 +555,13 @@ namespace UnityEngine.Rendering.HighDefinition
         public bool hasPersistentHistory { get; set; }
         public bool stopNaNs { get; set; }
         public bool dithering { get; set; }
+        public bool allowDynamicResolution { get; set; }
+        public void CopyTo(HDAdditionalCameraData data)
+        {
+            data.antialiasing = antialiasing; data.clearColorMode = clearColorMode; data.backgroundColorHDR = backgroundColorHDR;
+            data.customRenderingSettings = customRenderingSettings; data.hasPersistentHistory = hasPersistentHistory;
+            data.stopNaNs = stopNaNs; data.dithering = dithering; data.allowDynamicResolution = allowDynamicResolution;
+        }
     }
     public sealed class HDAdditionalLightData : MonoBehaviour
     {
