@@ -85,6 +85,7 @@ public class ManualCameraRenderer : MonoBehaviour
 public class QuickMenuManager : MonoBehaviour
 {
     public bool isMenuOpen;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void OpenQuickMenu() { isMenuOpen = true; }
     public void CloseQuickMenu() { isMenuOpen = false; }
 }
@@ -252,6 +253,7 @@ public class StartOfRound : MonoBehaviour
     private void OnDestroy() { if (Instance == this) Instance = null; }
 
     /// <summary>Gives each player's voice its in-world, 3D settings back.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdatePlayerVoiceEffects()
     {
         foreach (PlayerControllerB p in allPlayerScripts)
@@ -307,6 +309,7 @@ namespace GameNetcodeStuff
             if (wheel != 0f) ScrollMouse_performed(wheel);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void ScrollMouse_performed(float value)
         {
             if (quickMenuManager != null && quickMenuManager.isMenuOpen) return;

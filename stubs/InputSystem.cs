@@ -24,7 +24,7 @@ namespace UnityEngine.InputSystem
         public bool wasPressedThisFrame => Down;
         public bool wasReleasedThisFrame => Up;
         public float ReadValue() => Held ? 1f : 0f;
-        internal void Tap() { Down = true; Held = true; releaseNext = true; }
+        public void Tap() { Down = true; Held = true; releaseNext = true; }
         internal bool releaseNext;
         internal void EndFrame()
         {
@@ -85,6 +85,7 @@ namespace UnityEngine.InputSystem
         public Vector2Control position { get; } = new Vector2Control();
         public Vector2Control scroll { get; } = new Vector2Control();
         public void MoveTo(Vector2 p) { position.Value = p; }
+        public void Scroll(float y) { scroll.Value = new Vector2(0f, y); }
         internal void EndFrame() { leftButton.EndFrame(); rightButton.EndFrame(); scroll.Value = Vector2.zero; }
     }
 }

@@ -88,9 +88,11 @@ namespace UnityEngine
         public void Stop() { isPlaying = false; IsPaused = false; playhead = 0; shots.Clear(); }
         public void Pause() { if (isPlaying) { isPlaying = false; IsPaused = true; } }
         public void UnPause() { if (IsPaused) { isPlaying = true; IsPaused = false; } }
-        public void PlayOneShot(AudioClip c) { PlayOneShot(c, 1f); }
-        public void PlayOneShot(AudioClip c, float volumeScale)
+        public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void PlayOneShot(AudioClip clip, float volumeScale)
         {
+            var c = clip;
             if (c == null) return;
             OneShots.Add((name, c.name, volumeScale));
             shots.Add((c, volumeScale, 0));
