@@ -75,7 +75,7 @@ namespace Example
             Round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
             Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
             Round.allItemsList.itemsList.AddRange(new[] { Prefab<FlashlightItem>("Flashlight"), Prefab<WalkieTalkie>("Walkie-talkie"), Prefab<BoomboxItem>("Boombox") });
-            Round.allItemsList.itemsList[2].spawnPrefab.GetComponent<BoomboxItem>().musicAudios = new[] { Tone("Boombox tune 1", 330f, 6f), Tone("Boombox tune 2", 392f, 6f) };
+            Round.allItemsList.itemsList[2].spawnPrefab.GetComponent<BoomboxItem>().musicAudios = new[] { Tone("BoomboxMusic3", 330f, 6f), Tone("BoomboxMusic5Zedfox", 392f, 6f) };
             var car = new GameObject("Cruiser").AddComponent<VehicleController>();
             car.radioClips = new[] { Tone("Cruiser radio", 262f, 8f) };
 
@@ -214,15 +214,19 @@ namespace Example
                     Frame(); return Round.inShipPhase ? "in orbit" : "landed, time " + TimeOfDay.Instance.normalizedTimeOfDay;
                 case "ship": Local.isInHangarShipRoom = arg != "out"; Frame(); return Local.isInHangarShipRoom ? "inside the ship" : "outside the ship";
                 case "leave": UnityEngine.Object.Destroy(Round.gameObject); Frame(); return "left the round";
-                default: return "commands: frames N, wait S, key K.., hold K, release K, mouse, wheel N, type TEXT, click LABEL, screen, terminal LINE, credits N, sounds, players, die, time orbit|T, ship in|out, leave, quit";
+                case "avatars": return string.Join("\n", Round.allPlayerScripts.Select(Avatar));
+                default: return "commands: frames N, wait S, key K.., hold K, release K, mouse, wheel N, type TEXT, click LABEL [#N], screen, terminal LINE, credits N, sounds, players, avatars, die, time orbit|T, ship in|out, leave, quit";
             }
         }
 
         /// <summary>Clicks the visible button or clickable object whose label or name holds the text.</summary>
         private string Click(string label)
         {
-            GameObject hit = Clickables().FirstOrDefault(c => Label(c).Equals(label, StringComparison.OrdinalIgnoreCase))
-                ?? Clickables().FirstOrDefault(c => Label(c).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
+            string[] at = label.Split(" #"); // "LABEL #N" picks the Nth match
+            int skip = at.Length > 1 ? int.Parse(at[1]) - 1 : 0;
+            label = at[0];
+            GameObject hit = Clickables().Where(c => Label(c).Equals(label, StringComparison.OrdinalIgnoreCase)).Skip(skip).FirstOrDefault()
+                ?? Clickables().Where(c => Label(c).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0).Skip(skip).FirstOrDefault();
             if (hit == null) return "nothing to click: " + label;
             EventSystem.Click(hit);
             Frame(2);
@@ -267,6 +271,19 @@ namespace Example
             return sb.Length == 0 ? "(nothing on screen)" : sb.ToString().TrimEnd();
         }
 
+        /// <summary>What the others see of a player's phone: sounds on it, its light, the hand model's screen, the hand pose.</summary>
+        private static string Avatar(PlayerControllerB p)
+        {
+            Transform a = p.transform.Find("CompanyPhoneAvatar");
+            if (a == null) return p.playerUsername + ": no phone";
+            string sounds = string.Join(", ", a.GetComponentsInChildren<AudioSource>().Where(s => s.isPlaying && s.clip != null).Select(s => s.name + " " + s.clip.name));
+            Light light = p.GetComponentsInChildren<Light>(true).FirstOrDefault(l => l.transform.parent != null && l.transform.parent.name == "CompanyPhoneLight");
+            Transform model = p.serverItemHolder.Find("CompanyPhoneModel");
+            Texture screen = model != null && model.gameObject.activeSelf ? model.Find("Screen").GetComponent<MeshRenderer>().sharedMaterial.mainTexture : null;
+            return $"{p.playerUsername}: light {(light != null && light.enabled ? "on" : "off")}, playing {(sounds == "" ? "nothing" : sounds)}, "
+                + $"in hand {(screen != null ? "showing " + screen.name : "no")}, pose {p.playerBodyAnimator.GetLayerWeight(1):0.##}";
+        }
+
         private static string Sounds()
         {
             var sb = new StringBuilder();
@@ -282,6 +299,6 @@ namespace Example
     [BepInPlugin("example.music", "Example Music", "1.0.0")]
     public sealed class MusicPlugin : BaseUnityPlugin
     {
-        private AudioClip[] songs = { Host.Tone("Ship shanty", 440f, 5f), Host.Tone("Moon waltz", 523f, 5f) };
+        private AudioClip[] songs = { Host.Tone("Ship shanty", 440f, 32f), Host.Tone("Moon waltz", 523f, 31f) };
     }
 }

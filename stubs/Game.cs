@@ -274,6 +274,9 @@ public class StartOfRound : MonoBehaviour
 /// <summary>The game's per-player voice settings object.</summary>
 public class OccludeAudio : MonoBehaviour { public bool set2D, overridingLowPass; public float lowPassOverride = 20000f; }
 
+/// <summary>A monster; a player caught in its animation holds it.</summary>
+public class EnemyAI : MonoBehaviour { }
+
 namespace GameNetcodeStuff
 {
     public class PlayerControllerB : MonoBehaviour
@@ -281,7 +284,8 @@ namespace GameNetcodeStuff
         public ulong playerClientId, actualClientId, playerSteamId;
         public string playerUsername = "Player";
         public bool isPlayerDead, isPlayerControlled, isInHangarShipRoom = true, isInElevator, isTypingChat, inTerminalMenu, inSpecialMenu;
-        public bool isHoldingObject, isGrabbingObjectAnimation, isClimbingLadder, inVehicleAnimation, inSpecialInteractAnimation, inAnimationWithEnemy, performingEmote;
+        public bool isHoldingObject, isGrabbingObjectAnimation, isClimbingLadder, inVehicleAnimation, inSpecialInteractAnimation, performingEmote;
+        public EnemyAI inAnimationWithEnemy;
         public QuickMenuManager quickMenuManager;
         public GrabbableObject currentlyHeldObjectServer;
         public Transform serverItemHolder, playerGlobalHead, playerEye;
