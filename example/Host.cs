@@ -78,6 +78,14 @@ namespace Example
             Round.allItemsList.itemsList[2].spawnPrefab.GetComponent<BoomboxItem>().musicAudios = new[] { Tone("BoomboxMusic3", 330f, 6f), Tone("BoomboxMusic5Zedfox", 392f, 6f) };
             var car = new GameObject("Cruiser").AddComponent<VehicleController>();
             car.radioClips = new[] { Tone("Cruiser radio", 262f, 8f) };
+            foreach (var (name, value) in new[] { ("Large axle", 36), ("Brass bell", 52), ("Cash register", 80) })
+            {
+                var scrap = new GameObject(name).AddComponent<GrabbableObject>();
+                scrap.itemProperties = ScriptableObject.CreateInstance<Item>();
+                scrap.itemProperties.itemName = name;
+                scrap.itemProperties.isScrap = scrap.isInShipRoom = true;
+                scrap.scrapValue = value;
+            }
 
             var quick = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
             Round.allPlayerScripts = new PlayerControllerB[Slots];

@@ -47,7 +47,9 @@ namespace UnityEngine
 
         private float playhead;
         private readonly List<(AudioClip clip, float vol, float at)> shots = new List<(AudioClip, float, float)>();
-        public AudioClip clip { get; set; }
+        private AudioClip clipNow;
+        /// <summary>A new clip stops the source, as in Unity; a stopped source plays from the time set before Play.</summary>
+        public AudioClip clip { get => clipNow; set { if (value != clipNow) { isPlaying = IsPaused = false; playhead = 0; } clipNow = value; } }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
@@ -81,7 +83,7 @@ namespace UnityEngine
         }
         public int timeSamples { get => (int)playhead; set => playhead = value; }
 
-        public void Play() { if (clip == null) return; if (!IsPaused) playhead = 0; isPlaying = true; IsPaused = false; }
+        public void Play() { if (clip == null) return; if (!IsPaused && isPlaying) playhead = 0; isPlaying = true; IsPaused = false; }
         public void Play(ulong delay) { Play(); }
         public void PlayDelayed(float delay) { Play(); }
         public void PlayScheduled(double t) { Play(); }
