@@ -33,7 +33,7 @@ namespace Tests
         private static void Close(Host h)
         {
             MyPhone.StopMusic();
-            for (int i = 0; i < 5 && PhoneUI.Instance.IsOpen; i++) h.Run("key Escape");
+            for (int i = 0; i < 5 && PhoneUI.Instance.IsOpen; i++) { h.Run("click g_home"); h.Run("key Escape"); }
             h.Frame(5);
         }
 
@@ -57,6 +57,11 @@ namespace Tests
             src.time = src.clip.length - 0.05f;
             h.Frame(10);
             Assert.Equal("BoomboxMusic3", MyPhone.MusicKey);
+            h.Run("click Repeat");
+            src.time = src.clip.length - 0.05f;
+            h.Frame(10);
+            h.Run("click Repeat");
+            Assert.Equal(("BoomboxMusic3", true), (MyPhone.MusicKey, src.time < 1f && src.isPlaying));
 
             // Another player's music message plays the same clip, caught up, on that player's phone.
             Send(Op.MusicBc, w => { w.Write(1); w.Write("Moon waltz"); w.Write(2f); });
@@ -175,19 +180,23 @@ namespace Tests
             Assert.Contains("on Ring (loop)", sounds);
             Assert.StartsWith("noise 7341 at (1.00, 0.00, 2.00)", noises.Last());
             h.Local.transform.position = Vector3.zero;
-            h.Run("wait 3");
+            Close(h);
         }
 
         [Fact]
-        public void SkinCompatHidesArmsAndBodyForOneCameraRender()
+        public void SkinCompatHidesArmsAndBodyWhileThePhoneCameraRenders()
         {
-            PlayerControllerB p = World.Host.Local;
-            SkinCompat.Begin(p, false, ~0);
-            Assert.False(p.thisPlayerModelArms.enabled);
-            Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly, p.thisPlayerModel.shadowCastingMode);
-            SkinCompat.End();
+            Host h = Open("Camera");
+            PlayerControllerB p = h.Local;
+            bool hidden = false;
+            System.Action<Camera> look = c => hidden |= !p.thisPlayerModelArms.enabled && p.thisPlayerModel.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly;
+            Camera.onPreRender += look;
+            h.Frame(5);
+            Camera.onPreRender -= look;
+            Assert.True(hidden);
             Assert.True(p.thisPlayerModelArms.enabled);
             Assert.NotEqual(UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly, p.thisPlayerModel.shadowCastingMode);
+            Close(h);
         }
     }
 }
