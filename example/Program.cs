@@ -28,7 +28,7 @@ namespace Example
             var clock = Stopwatch.StartNew();
             while (true)
             {
-                if (lines.TryTake(out string line, 15))
+                if (lines.TryTake(out string line, Math.Max(0, 16 - (int)clock.ElapsedMilliseconds)))
                 {
                     if (line.Trim() == "quit") break;
                     try { string o = h.Run(line); if (o != "") Console.WriteLine(o); }
