@@ -153,6 +153,10 @@ namespace CompanyPhone
             // The mode key is only read while the UI is in camera mode and a keyboard is present.
             if (UI.CameraMode && kb != null && PhoneSession.Pressed(kb, PhoneConfig.CameraModeKey.Value))
                 cam.ToggleMode();
+            // Shutter, flip and light: the keys the hints name (LMB, Q, Z).
+            if (UI.CameraMode && kb != null && PhoneSession.Pressed(kb, UnityEngine.InputSystem.Key.Q)) cam.SwitchSide();
+            if (UI.CameraMode && kb != null && PhoneSession.Pressed(kb, UnityEngine.InputSystem.Key.Z)) cam.ToggleLight();
+            if (UI.CameraMode && Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame) cam.Trigger();
 
             // preview
             var tex = cam.PreviewTexture;
