@@ -263,6 +263,7 @@ namespace Example
                 if (button) sb.AppendLine("[" + Label(g) + "]");
                 else if (own != null && own.isActiveAndEnabled && own.text != "" && !(g.transform.parent != null && g.transform.parent.GetComponent<Button>() != null))
                     sb.AppendLine(own.text.Replace("\n", " / "));
+                else if (g.GetComponent<RawImage>() is RawImage ri && ri.isActiveAndEnabled && ri.texture != null) sb.AppendLine($"<{g.name} {ri.texture.width}x{ri.texture.height}>");
             }
             return sb.Length == 0 ? "(nothing on screen)" : sb.ToString().TrimEnd();
         }
