@@ -30,7 +30,7 @@ namespace Tests
             string[] before = Files(".jpg");
             h.Run("key Q"); h.Run("key Z"); h.Run("wheel 1");
             string s = h.Run("screen");
-            Assert.True(s.Contains("Selfie"), s);
+            Assert.Contains("Selfie", s);
             Assert.Equal(1.15f, PhoneCamera.Instance.Zoom, 3);
             Assert.True(PhoneCamera.Instance.Flash);
             h.Run("mouse");
@@ -52,7 +52,7 @@ namespace Tests
             h.Run("mouse");
             h.Run("wait 1.5");
             string s = h.Run("screen");
-            Assert.True(s.Contains("REC  0:01"), s);
+            Assert.Contains("REC  0:01", s);
             h.Run("mouse");
             for (int i = 0; i < 600 && VideoRecorder.Instance.Saving; i++) { h.Frame(); System.Threading.Thread.Sleep(2); }
             h.Run("key R");
