@@ -333,6 +333,7 @@ namespace CompanyPhone
             // Holding Ctrl turns a backspace into a word delete.
             if (kb != null && !osSendsBackspace && kb.backspaceKey.wasPressedThisFrame)
                 Backspace(kb.ctrlKey.isPressed);
+            if (kb != null && kb[UnityEngine.InputSystem.Key.Enter].wasPressedThisFrame) Enter();
             // blink wraps each second; Refresh shows the bar for the first 0.55 s and a space
             // after, so the text width stays the same.
             blink += Time.unscaledDeltaTime;
