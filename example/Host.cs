@@ -224,6 +224,7 @@ namespace Example
             GameObject hit = Clickables().FirstOrDefault(c => Label(c).Equals(label, StringComparison.OrdinalIgnoreCase))
                 ?? Clickables().FirstOrDefault(c => Label(c).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
             if (hit == null) return "nothing to click: " + label;
+            if (hit.transform is RectTransform rt) Mouse.current.MoveTo(CanvasRect(rt).center + new Vector2(960f, 540f)); // the cursor stays there for the wheel
             EventSystem.Click(hit);
             Frame(2);
             return "clicked " + Label(hit);
@@ -245,11 +246,22 @@ namespace Example
                 foreach (GameObject g in Walk(c.transform)) yield return g;
         }
 
-        private static IEnumerable<GameObject> Walk(Transform t)
+        /// <summary>Skips faded-out groups and rows scrolled out of a masked view.</summary>
+        private static IEnumerable<GameObject> Walk(Transform t, Rect? clip = null)
         {
-            if (!t.gameObject.activeInHierarchy) yield break;
+            if (!t.gameObject.activeInHierarchy || (t.GetComponent<CanvasGroup>() is CanvasGroup cg && cg.alpha <= 0f)) yield break;
+            Rect r = t is RectTransform rt ? CanvasRect(rt) : default;
+            if (clip is Rect m && (r.xMax <= m.xMin || r.xMin >= m.xMax || r.yMax <= m.yMin || r.yMin >= m.yMax)) yield break;
+            if (t.GetComponent<RectMask2D>() != null) clip = r;
             yield return t.gameObject;
-            foreach (Transform c in t) foreach (GameObject g in Walk(c)) yield return g;
+            foreach (Transform c in t) foreach (GameObject g in Walk(c, clip)) yield return g;
+        }
+
+        private static Rect CanvasRect(RectTransform rt)
+        {
+            var c = new Vector3[4];
+            rt.GetWorldCorners(c);
+            return new Rect(c[0].x, c[0].y, c[2].x - c[0].x, c[2].y - c[0].y);
         }
 
         /// <summary>The visible texts of the phone, the HUD cards and toasts; buttons in brackets.</summary>

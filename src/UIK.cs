@@ -275,6 +275,7 @@ namespace CompanyPhone
 
             sr.viewport = viewport;
             sr.content = content;
+            PhoneUI.RegisterScroll(sr);
             return sr;
         }
 
