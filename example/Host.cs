@@ -214,14 +214,22 @@ namespace Example
                     Frame(); return Round.inShipPhase ? "in orbit" : "landed, time " + TimeOfDay.Instance.normalizedTimeOfDay;
                 case "ship": Local.isInHangarShipRoom = arg != "out"; Frame(); return Local.isInHangarShipRoom ? "inside the ship" : "outside the ship";
                 case "leave": UnityEngine.Object.Destroy(Round.gameObject); Frame(); return "left the round";
-                default: return "commands: frames N, wait S, key K.., hold K, release K, mouse, wheel N, type TEXT, click LABEL, screen, terminal LINE, credits N, sounds, players, die, time orbit|T, ship in|out, leave, quit";
+                case "config":
+                {
+                    // Sets a plug-in setting as an in-game config menu would: "config Battery life = 1" (key prefix).
+                    string[] kv = arg.Split('=', 2);
+                    var def = Plugin.Config.Keys.First(k => k.Key.StartsWith(kv[0].Trim(), StringComparison.OrdinalIgnoreCase));
+                    if (kv.Length > 1) Plugin.Config[def].SetSerializedValue(kv[1].Trim());
+                    Frame(); return def.Key + " = " + Plugin.Config[def].GetSerializedValue();
+                }
+                default: return "commands: frames N, wait S, key K.., hold K, release K, mouse, wheel N, type TEXT, click LABEL, screen, terminal LINE, credits N, sounds, players, die, time orbit|T, ship in|out, leave, config KEY [= VALUE], quit";
             }
         }
 
         /// <summary>Clicks the visible button or clickable object whose label or name holds the text.</summary>
         private string Click(string label)
         {
-            GameObject hit = Clickables().FirstOrDefault(c => Label(c).Equals(label, StringComparison.OrdinalIgnoreCase))
+            GameObject hit = Clickables().FirstOrDefault(c => Label(c).Equals(label, StringComparison.OrdinalIgnoreCase) || c.name.Equals(label, StringComparison.OrdinalIgnoreCase))
                 ?? Clickables().FirstOrDefault(c => Label(c).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
             if (hit == null) return "nothing to click: " + label;
             if (hit.transform is RectTransform rt) Mouse.current.MoveTo(CanvasRect(rt).center + new Vector2(960f, 540f)); // the cursor stays there for the wheel
