@@ -223,7 +223,15 @@ namespace Example
                 case "ship": Local.isInHangarShipRoom = arg != "out"; Frame(); return Local.isInHangarShipRoom ? "inside the ship" : "outside the ship";
                 case "leave": UnityEngine.Object.Destroy(Round.gameObject); Frame(); return "left the round";
                 case "avatars": return string.Join("\n", Round.allPlayerScripts.Select(Avatar));
-                default: return "commands: frames N, wait S, key K.., hold K, release K, mouse, wheel N, type TEXT, click LABEL [#N], screen, terminal LINE, credits N, sounds, players, avatars, die, time orbit|T, ship in|out, leave, quit";
+                case "config":
+                {
+                    // Sets a plug-in setting as an in-game config menu would: "config Battery life = 1" (key prefix).
+                    string[] kv = arg.Split('=', 2);
+                    var def = Plugin.Config.Keys.First(k => k.Key.StartsWith(kv[0].Trim(), StringComparison.OrdinalIgnoreCase));
+                    if (kv.Length > 1) Plugin.Config[def].SetSerializedValue(kv[1].Trim());
+                    Frame(); return def.Key + " = " + Plugin.Config[def].GetSerializedValue();
+                }
+                default: return "commands: frames N, wait S, key K.., hold K, release K, mouse, wheel N, type TEXT, click LABEL [#N], screen, terminal LINE, credits N, sounds, players, avatars, die, time orbit|T, ship in|out, leave, config KEY [= VALUE], quit";
             }
         }
 
@@ -233,9 +241,10 @@ namespace Example
             string[] at = label.Split(" #"); // "LABEL #N" picks the Nth match
             int skip = at.Length > 1 ? int.Parse(at[1]) - 1 : 0;
             label = at[0];
-            GameObject hit = Clickables().Where(c => Label(c).Equals(label, StringComparison.OrdinalIgnoreCase)).Skip(skip).FirstOrDefault()
+            GameObject hit = Clickables().Where(c => Label(c).Equals(label, StringComparison.OrdinalIgnoreCase) || c.name.Equals(label, StringComparison.OrdinalIgnoreCase)).Skip(skip).FirstOrDefault()
                 ?? Clickables().Where(c => Label(c).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0).Skip(skip).FirstOrDefault();
             if (hit == null) return "nothing to click: " + label;
+            if (hit.transform is RectTransform rt) Mouse.current.MoveTo(CanvasRect(rt).center + new Vector2(960f, 540f)); // the cursor stays there for the wheel
             EventSystem.Click(hit);
             Frame(2);
             return "clicked " + Label(hit);
@@ -257,11 +266,22 @@ namespace Example
                 foreach (GameObject g in Walk(c.transform)) yield return g;
         }
 
-        private static IEnumerable<GameObject> Walk(Transform t)
+        /// <summary>Skips faded-out groups and rows scrolled out of a masked view.</summary>
+        private static IEnumerable<GameObject> Walk(Transform t, Rect? clip = null)
         {
-            if (!t.gameObject.activeInHierarchy) yield break;
+            if (!t.gameObject.activeInHierarchy || (t.GetComponent<CanvasGroup>() is CanvasGroup cg && cg.alpha <= 0f)) yield break;
+            Rect r = t is RectTransform rt ? CanvasRect(rt) : default;
+            if (clip is Rect m && (r.xMax <= m.xMin || r.xMin >= m.xMax || r.yMax <= m.yMin || r.yMin >= m.yMax)) yield break;
+            if (t.GetComponent<RectMask2D>() != null) clip = r;
             yield return t.gameObject;
-            foreach (Transform c in t) foreach (GameObject g in Walk(c)) yield return g;
+            foreach (Transform c in t) foreach (GameObject g in Walk(c, clip)) yield return g;
+        }
+
+        private static Rect CanvasRect(RectTransform rt)
+        {
+            var c = new Vector3[4];
+            rt.GetWorldCorners(c);
+            return new Rect(c[0].x, c[0].y, c[2].x - c[0].x, c[2].y - c[0].y);
         }
 
         /// <summary>The visible texts of the phone, the HUD cards and toasts; buttons in brackets.</summary>
