@@ -241,7 +241,8 @@ namespace Example
             string[] at = label.Split(" #"); // "LABEL #N" picks the Nth match
             int skip = at.Length > 1 ? int.Parse(at[1]) - 1 : 0;
             label = at[0];
-            GameObject hit = Clickables().Where(c => Label(c).Equals(label, StringComparison.OrdinalIgnoreCase) || c.name.Equals(label, StringComparison.OrdinalIgnoreCase)).Skip(skip).FirstOrDefault()
+            GameObject hit = Clickables().Where(c => Label(c).Equals(label, StringComparison.OrdinalIgnoreCase)).Skip(skip).FirstOrDefault()
+                ?? Clickables().Where(c => c.name.Equals(label, StringComparison.OrdinalIgnoreCase)).Skip(skip).FirstOrDefault()
                 ?? Clickables().Where(c => Label(c).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0).Skip(skip).FirstOrDefault();
             if (hit == null) return "nothing to click: " + label;
             if (hit.transform is RectTransform rt) Mouse.current.MoveTo(CanvasRect(rt).center + new Vector2(960f, 540f)); // the cursor stays there for the wheel

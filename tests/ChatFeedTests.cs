@@ -53,6 +53,7 @@ namespace Tests
 
             PhoneChat.OnReceived(8, 1, 0, "direct note", 0, MediaKind.None);
             Assert.Equal(1, PhoneChat.TotalUnread);
+            h.Frame(10);
             Assert.Contains("direct note", h.Run("screen"));
             h.Run("key P");
             Assert.Equal(1, PhoneUI.Instance.App<MessagesApp>().OpenKey);
