@@ -50,6 +50,7 @@ namespace Example
             new GameObject("MusicPlugin").AddComponent<MusicPlugin>();
             LoadPlugin();
             BuildRound();
+            Net.CustomMessagingManager.RegisterNamedMessageHandler("example.die", (from, r) => { r.ReadValueSafe(out int slot); Round.allPlayerScripts[slot].isPlayerDead = true; Round.allPlayerScripts[slot].isPlayerControlled = false; });
             Terminal = new GameObject("Terminal").AddComponent<Terminal>();
             Terminal.groupCredits = credits;
             Frame();
@@ -145,6 +146,8 @@ namespace Example
             p.currentVoiceChatAudioSource = Child(go, "Voice", 1.6f).AddComponent<AudioSource>();
             p.currentVoiceChatAudioSource.spatialBlend = 1f;
             p.currentVoiceChatIngameSettings = p.currentVoiceChatAudioSource.gameObject.AddComponent<OccludeAudio>();
+            p.currentVoiceChatAudioSource.gameObject.AddComponent<AudioLowPassFilter>();
+            p.currentVoiceChatAudioSource.gameObject.AddComponent<AudioHighPassFilter>().enabled = false;
             p.voicePlayerState = new Dissonance.VoicePlayerState();
             p.helmetLight = Child(go, "HelmetLight", 1.7f).AddComponent<Light>();
             p.allHelmetLights = new[] { p.helmetLight };
@@ -206,15 +209,23 @@ namespace Example
                 case "credits": Terminal.groupCredits = int.Parse(arg); return "credits: " + Terminal.groupCredits;
                 case "sounds": return Sounds();
                 case "players": return string.Join("\n", Round.allPlayerScripts.Select(p => $"{p.playerUsername}: {(p.isPlayerControlled ? "in game" : p.isPlayerDead ? "dead" : "empty")}{(p == Local ? " (you)" : "")}"));
-                case "die": Local.isPlayerDead = true; Local.isPlayerControlled = false; Frame(); return "you died";
+                case "die":
+                    {   // The game tells every client of a death; the other processes hear it as "example.die".
+                        Local.isPlayerDead = true; Local.isPlayerControlled = false;
+                        var w = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
+                        w.WriteValueSafe((int)Net.LocalClientId);
+                        Net.CustomMessagingManager.SendNamedMessageToAll("example.die", w);
+                    }
+                    Frame(); return "you died";
                 case "time":
                     TimeOfDay.Instance.currentDayTimeStarted = Round.inShipPhase = arg != "orbit";
                     Round.inShipPhase = arg == "orbit";
                     if (float.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float t)) TimeOfDay.Instance.normalizedTimeOfDay = t;
                     Frame(); return Round.inShipPhase ? "in orbit" : "landed, time " + TimeOfDay.Instance.normalizedTimeOfDay;
                 case "ship": Local.isInHangarShipRoom = arg != "out"; Frame(); return Local.isInHangarShipRoom ? "inside the ship" : "outside the ship";
-                case "leave": UnityEngine.Object.Destroy(Round.gameObject); Frame(); return "left the round";
-                default: return "commands: frames N, wait S, key K.., hold K, release K, mouse, wheel N, type TEXT, click LABEL, screen, terminal LINE, credits N, sounds, players, die, time orbit|T, ship in|out, leave, quit";
+                case "voice": return string.Join("\n", Round.allPlayerScripts.Where(p => p != Local).Select(p => $"{p.playerUsername}: 3D {p.currentVoiceChatAudioSource.spatialBlend:0.#}, volume {p.voicePlayerState.Volume:0.##}, pan {p.currentVoiceChatAudioSource.panStereo:0.##}, phone filter {(p.currentVoiceChatIngameSettings.overridingLowPass ? "on" : "off")}"));
+                case "leave": UnityEngine.Object.Destroy(Round.gameObject); Frame(); Net.Shutdown(); return "left the round";
+                default: return "commands: frames N, wait S, key K.., hold K, release K, mouse, wheel N, type TEXT, click LABEL, screen, terminal LINE, credits N, sounds, players, voice, die, time orbit|T, ship in|out, leave, quit";
             }
         }
 
@@ -247,7 +258,7 @@ namespace Example
 
         private static IEnumerable<GameObject> Walk(Transform t)
         {
-            if (!t.gameObject.activeInHierarchy) yield break;
+            if (!t.gameObject.activeInHierarchy || (t.GetComponent<CanvasGroup>() is CanvasGroup cg && cg.alpha <= 0f)) yield break;
             yield return t.gameObject;
             foreach (Transform c in t) foreach (GameObject g in Walk(c)) yield return g;
         }
@@ -263,6 +274,7 @@ namespace Example
                 if (button) sb.AppendLine("[" + Label(g) + "]");
                 else if (own != null && own.isActiveAndEnabled && own.text != "" && !(g.transform.parent != null && g.transform.parent.GetComponent<Button>() != null))
                     sb.AppendLine(own.text.Replace("\n", " / "));
+                else if (g.GetComponent<RawImage>() is RawImage ri && ri.isActiveAndEnabled && ri.texture != null) sb.AppendLine($"(picture {ri.texture.name} {ri.texture.width}x{ri.texture.height}{(ri.uvRect.width < 0 ? " mirrored" : "")} in {g.name})");
             }
             return sb.Length == 0 ? "(nothing on screen)" : sb.ToString().TrimEnd();
         }

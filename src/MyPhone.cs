@@ -173,7 +173,7 @@ namespace CompanyPhone
                 if (VideoRecorder.Instance != null) VideoRecorder.Instance.Stop();
                 // An unanswered call is let go rather than left ringing at somebody.
                 CallInfo mine = PhoneCalls.MyCall();
-                if (mine != null) PhoneCalls.HangUp(mine);
+                if (mine != null && mine.State == CallState.Ringing) PhoneCalls.HangUp(mine);
             }
             wasUsable = usable;
 

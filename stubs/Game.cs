@@ -260,7 +260,8 @@ public class StartOfRound : MonoBehaviour
         {
             if (p == null || p.currentVoiceChatAudioSource == null) continue;
             p.currentVoiceChatAudioSource.spatialBlend = p.isPlayerDead ? 0f : 1f;
-            if (p.currentVoiceChatIngameSettings != null) p.currentVoiceChatIngameSettings.set2D = p.isPlayerDead;
+            if (p.currentVoiceChatIngameSettings != null) { p.currentVoiceChatIngameSettings.set2D = p.isPlayerDead; p.currentVoiceChatIngameSettings.overridingLowPass = false; }
+            if (p.currentVoiceChatAudioSource.GetComponent<AudioHighPassFilter>() is AudioHighPassFilter hp) hp.enabled = false;
             if (p.voicePlayerState != null) p.voicePlayerState.Volume = p.isPlayerDead ? 0f : 1f;
         }
     }
