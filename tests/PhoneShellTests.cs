@@ -65,7 +65,7 @@ namespace Tests
         {
             Host h = Opened();
             h.Run("click settings");
-            h.Frame(10);
+            h.Frame(300); // toasts of earlier tests fade
             h.Run("wheel -1"); h.Run("wheel -1"); h.Run("wheel -1");
             string s = h.Run("screen");
             Assert.DoesNotContain("Profile picture", s);

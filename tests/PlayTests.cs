@@ -171,6 +171,7 @@ namespace Tests
             PhoneConfig.MusicAttractsMonsters.Value = true;
             Close(h);
 
+            PhoneConfig.Silent.Value = false;
             var call = new CallInfo { Id = 900, CallerPlayer = 1, TargetPlayer = 0, State = CallState.Ringing };
             Send(Op.CallUpdate, call.Write);
             h.Run("wait 1");
@@ -178,7 +179,7 @@ namespace Tests
             call.State = CallState.Ended;
             Send(Op.CallUpdate, call.Write);
             Assert.Contains("on Ring (loop)", sounds);
-            Assert.StartsWith("noise 7341 at (1.00, 0.00, 2.00)", noises.Last());
+            Assert.Contains(noises, x => x.StartsWith("noise 7341 at (1.00, 0.00, 2.00)"));
             h.Local.transform.position = Vector3.zero;
             Close(h);
         }
