@@ -398,11 +398,12 @@ namespace CompanyPhone
             var kb = Keyboard.current;
             if (kb != null)
             {
-                // Pressing the configured open-phone key ends this frame's work at once, before
-                // any game input or drawing.
+                // Pressing the configured open-phone key puts the phone away (unless that press
+                // just took it out) and ends this frame's work at once, before any game input or
+                // drawing.
                 if (PhoneSession.Pressed(kb, PhoneConfig.OpenPhoneKey.Value))
                 {
-                    UI.Close();
+                    UI.TogglePhone();
                     return;
                 }
                 if (!UI.MouseOnPlayer)

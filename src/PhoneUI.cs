@@ -546,6 +546,9 @@ namespace CompanyPhone
         /// </summary>
         internal void TogglePhone()
         {
+            // One press toggles once, whether the session or an open game reads it first.
+            if (toggledFrame == Time.frameCount) return;
+            toggledFrame = Time.frameCount;
             if (IsOpen) { Close(); return; }
             PlayerControllerB p = Local;
             if (p == null) return;
@@ -570,6 +573,8 @@ namespace CompanyPhone
             Open(StartPage.Last);
             if (pendingTarget != null) Navigate(pendingTarget);
         }
+
+        private int toggledFrame = -1;
 
         /// <summary>
         /// A second Open on an already open phone does nothing, except that asking for the call

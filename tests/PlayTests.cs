@@ -93,6 +93,19 @@ namespace Tests
         }
 
         [Fact]
+        public void PutAwayOnAGamePageTheOpenKeyTakesThePhoneOutOnThatPage()
+        {
+            Host h = Open("Games");
+            h.Run("click Play");
+            h.Run("key P");
+            Assert.False(PhoneUI.Instance.IsOpen);
+            h.Run("key P");
+            Assert.True(PhoneUI.Instance.IsOpen);
+            Assert.Contains("Scrap Worm", h.Run("screen"));
+            Close(h);
+        }
+
+        [Fact]
         public void RadarShowsTheMapCameraSwitchesTargetsAndObeysTheHost()
         {
             Host h = Open("Radar");
