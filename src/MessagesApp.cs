@@ -2,8 +2,8 @@
  * Runs the phone's messaging app as two pages under one root: a thread list and a conversation
  * view. OpenKey tells them apart, and int.MinValue means the list is showing. Build creates the
  * widgets once, and later calls only refill content. BuildConversation skips work when the open
- * thread and its message count match the last drawing, so callers set builtCount to -1 to force a
- * redraw. Media bubbles still loading are recorded in pendingMedia and demandLabels, which Tick
+ * thread, its message count and its newest message match the last drawing, so callers set
+ * builtCount to -1 to force a redraw. Media bubbles still loading are recorded in pendingMedia and demandLabels, which Tick
  * polls to fill in textures, progress text and on-demand status.
  */
 using System;
@@ -48,11 +48,12 @@ namespace CompanyPhone
         /// </summary>
         float nextStatus;
         /// <summary>
-        /// Thread key and message count last drawn. A builtCount of -1 can never match a real
-        /// count, so it forces the next rebuild.
+        /// Thread key, message count and newest message last drawn. A builtCount of -1 can never
+        /// match a real count, so it forces the next rebuild.
         /// </summary>
         int builtKey = int.MinValue;
         int builtCount = -1;
+        ChatMessage builtLast;
         /// <summary>
         /// Bubbles still waiting for their image: media id, image target, progress label and play
         /// icon.
@@ -163,7 +164,7 @@ namespace CompanyPhone
 
         /// <summary>
         /// Unlike OnShow, this keeps builtCount, so the open thread is redrawn only if its message
-        /// count changed.
+        /// count or newest message changed.
         /// </summary>
         internal override void Refresh()
         {
@@ -270,16 +271,19 @@ namespace CompanyPhone
         }
 
         /// <summary>
-        /// Returns early when the same thread with the same count is already drawn. Otherwise it
+        /// Returns early when the same thread with the same count and the same newest message is
+        /// already drawn (at the 200-message cap a new message leaves the count). Otherwise it
         /// clears both tracking lists along with the bubbles, because their labels and images
         /// belong to the bubbles being removed.
         /// </summary>
         void BuildConversation()
         {
             List<ChatMessage> messages = PhoneChat.Get(OpenKey);
-            if (builtKey == OpenKey && builtCount == messages.Count) return;
+            ChatMessage last = messages.Count > 0 ? messages[messages.Count - 1] : null;
+            if (builtKey == OpenKey && builtCount == messages.Count && builtLast == last) return;
             builtKey = OpenKey;
             builtCount = messages.Count;
+            builtLast = last;
             pendingMedia.Clear();
             demandLabels.Clear();
             UIK.ClearChildren(convContent);

@@ -62,6 +62,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AnOpenConversationAtTheCapShowsTheNextMessage()
+        {
+            var h = World.Bought();
+            PhoneChat.Reset();
+            OpenCrewChat(h);
+            for (int i = 1; i <= 200; i++) PhoneChat.OnReceived(1000 + i, 1, PhoneChat.Crew, "n" + i, 0, MediaKind.None);
+            h.Frame(2);
+            PhoneChat.OnReceived(1201, 1, PhoneChat.Crew, "n201", 0, MediaKind.None);
+            h.Frame(2);
+            Assert.Contains("n201", h.Run("screen"));
+            Close(h);
+        }
+
+        [Fact]
         public void GalleryPhotoGoesIntoTheChatAndReceivedMediaIsSavedOrMarkedGone()
         {
             var h = World.Bought();
