@@ -315,8 +315,8 @@ internal static class AviFile
     /// </summary>
     internal static bool ReadInfo(string path, out byte[] firstFrame, out float duration)
     {
-        // True only once a first frame is found. Duration stays 0 without a usable avih, and
-        // errors are logged rather than thrown.
+        // True only once a first frame is found. Duration stays 0 without a usable avih or video
+        // strh, and errors are logged rather than thrown.
         firstFrame = null;
         duration = 0f;
         try
@@ -352,6 +352,16 @@ internal static class AviFile
                     // Frames times microseconds per frame: 45 frames at 66666 give about 3.0
                     // seconds.
                     if (micros > 0 && frames > 0) duration = (frames * micros) / 1000000f;
+                }
+                else if (tag == "strh" && size >= 40 && ReadFourCC(r) == "vids")
+                {
+                    r.ReadBytes(16);                                  // fccHandler, flags, priority, language, initialFrames
+                    int scale = r.ReadInt32(), rate = r.ReadInt32();
+                    r.ReadInt32();                                    // start
+                    int length = r.ReadInt32();
+                    // The video stream's exact rate replaces the avih estimate, as in ReadList: 75
+                    // frames at rate 15 over scale 1 give exactly 5 seconds.
+                    if (scale > 0 && rate > 0 && length > 0) duration = length * (float)scale / rate;
                 }
                 else if ((tag == "00dc" || tag == "00db") && size > 0)
                 {

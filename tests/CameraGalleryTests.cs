@@ -64,6 +64,17 @@ namespace Tests
         }
 
         [Fact]
+        public void AClipReadBackFromItsFileHasTheLengthItWasRecordedWith()
+        {
+            byte[] jpg = new Texture2D(8, 8).EncodeToJPG(90);
+            string path = Path.Combine(Path.GetTempPath(), "clip-" + System.Guid.NewGuid().ToString("N") + ".avi");
+            File.WriteAllBytes(path, AviFile.Write(Enumerable.Repeat(jpg, 75).ToList(), 8, 8, 15, null, 0, 16, 1));
+            Assert.True(AviFile.ReadInfo(path, out _, out float seconds));
+            Assert.Equal("0:05", UIK.Duration(seconds));
+            File.Delete(path);
+        }
+
+        [Fact]
         public void GalleryListsNewestFirstPlaysAVideoAndDeletesAfterConfirm()
         {
             Host h = World.Bought();
