@@ -146,6 +146,8 @@ namespace Example
             p.playerEye = Child(go, "Eye", 1.65f).transform;
             p.serverItemHolder = Child(go, "ItemHolder", 1.3f).transform;
             p.gameplayCamera = Child(go, "Camera", 1.65f).AddComponent<Camera>();
+            p.gameplayCamera.targetTexture = new RenderTexture(160, 90, 24);
+            p.gameplayCamera.targetTexture.Create();
             p.playerBodyAnimator = go.AddComponent<Animator>();
             p.playerBodyAnimator.runtimeAnimatorController = new RuntimeAnimatorController();
             p.playerBodyAnimator.Layers.AddRange(new[] { "HoldingItemsRightHand", "HoldingItemsBothHands" });
@@ -186,9 +188,10 @@ namespace Example
             }
         }
 
+        /// <summary>Runs frames; as the game does, each one renders the local player's view into the gameplay camera's target texture.</summary>
         public void Frame(int n = 1)
         {
-            for (int i = 0; i < n; i++) { SyncPlayers(); StubEngine.Frame(); }
+            for (int i = 0; i < n; i++) { SyncPlayers(); StubEngine.Frame(); Local.gameplayCamera.Render(); }
         }
 
         // ===== commands =====
@@ -230,6 +233,13 @@ namespace Example
                     Round.inShipPhase = arg == "orbit";
                     if (float.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float t)) TimeOfDay.Instance.normalizedTimeOfDay = t;
                     Frame(); return Round.inShipPhase ? "in orbit" : "landed, time " + TimeOfDay.Instance.normalizedTimeOfDay;
+                case "move":
+                    {   // Places a player in this process's world, as the game moves players: "move 2 40" puts Player 2 at x = 40.
+                        string[] a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        PlayerControllerB p = Round.allPlayerScripts[int.Parse(a[0]) - 1];
+                        p.transform.position = new Vector3(float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture), 0f, 0f);
+                        Frame(); return $"{p.playerUsername} at x = {p.transform.position.x}";
+                    }
                 case "ship": Local.isInHangarShipRoom = arg != "out"; Frame(); return Local.isInHangarShipRoom ? "inside the ship" : "outside the ship";
                 case "voice": return string.Join("\n", Round.allPlayerScripts.Where(p => p != Local).Select(p => $"{p.playerUsername}: 3D {p.currentVoiceChatAudioSource.spatialBlend:0.#}, volume {p.voicePlayerState.Volume:0.##}, pan {p.currentVoiceChatAudioSource.panStereo:0.##}, phone filter {(p.currentVoiceChatIngameSettings.overridingLowPass ? "on" : "off")}"));
                 case "leave": UnityEngine.Object.Destroy(Round.gameObject); Frame(); Net.Shutdown(); return "left the round";
@@ -242,7 +252,7 @@ namespace Example
                     if (kv.Length > 1) Plugin.Config[def].SetSerializedValue(kv[1].Trim());
                     Frame(); return def.Key + " = " + Plugin.Config[def].GetSerializedValue();
                 }
-                default: return "commands: frames N, wait S, key K.., hold K, release K, mouse, wheel N, type TEXT, click LABEL [#N], screen, terminal LINE, credits N, sounds, players, voice, avatars, die, time orbit|T, ship in|out, leave, config KEY [= VALUE], quit";
+                default: return "commands: frames N, wait S, key K.., hold K, release K, mouse, wheel N, type TEXT, click LABEL [#N], screen, terminal LINE, credits N, sounds, players, voice, avatars, die, time orbit|T, ship in|out, move P X, leave, config KEY [= VALUE], quit";
             }
         }
 

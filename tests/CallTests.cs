@@ -36,5 +36,22 @@ namespace Tests
             Assert.Equal(1, PhoneCalls.MissedUnseen);
             h.Frame(300);
         }
+
+        [Fact]
+        public void ASpeakerPhoneNearbyCarriesItsFarEndsVoice()
+        {
+            Host h = World.Bought();
+            h.Run("move 3 40");
+            h.Frame(20);
+            h.Round.allPlayerScripts[1].isPlayerControlled = h.Round.allPlayerScripts[2].isPlayerControlled = true;
+            var call = new CallInfo { Id = 902, CallerPlayer = 1, TargetPlayer = 2, State = CallState.Active, CallerSpeaker = true };
+            Update(call);
+            CallAudio.Tick();
+            Assert.Contains("Player 3: 3D 0, volume 0.58, pan 0.7, phone filter on", h.Run("voice"));
+            call.State = CallState.Ended;
+            Update(call);
+            h.Run("move 3 6");
+            h.Frame(20);
+        }
     }
 }
