@@ -3,8 +3,8 @@
  * view. OpenKey tells them apart, and int.MinValue means the list is showing. Build creates the
  * widgets once, and later calls only refill content. BuildConversation skips work when the open
  * thread, its message count and its newest message match the last drawing, so callers set
- * builtCount to -1 to force a redraw. Media bubbles still loading are recorded in pendingMedia and demandLabels, which Tick
- * polls to fill in textures, progress text and on-demand status.
+ * builtCount to -1 to force a redraw. Media bubbles still loading are recorded in pendingMedia and
+ * demandLabels, which Tick polls to fill in textures, progress text and on-demand status.
  */
 using System;
 using System.Collections.Generic;
