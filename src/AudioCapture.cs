@@ -193,8 +193,8 @@ internal sealed class AudioCapture
     /// Box-average resampler. Each input adds 1 to pos, and each time pos reaches ratio the mean of
     /// the inputs gathered so far is emitted and ratio is subtracted. The fractional remainder
     /// carries into the next call, so buffers of any size join seamlessly. From 44100 to 22050 the
-    /// ratio is 2 and each pair becomes its mean. When the ratio is below 1, each input yields at
-    /// most one output.
+    /// ratio is 2 and each pair becomes its mean. When the ratio is below 1, an input yields as many
+    /// outputs as fit, the first its mean and the rest the input itself.
     /// </summary>
     internal sealed class Resampler
     {
@@ -213,10 +213,10 @@ internal sealed class AudioCapture
             sum += sample;
             count++;
             pos += 1.0;
-            if (pos >= ratio)
+            while (pos >= ratio)
             {
                 pos -= ratio;
-                output.Add(sum / count);
+                output.Add(count > 0 ? sum / count : sample);
                 sum = 0f;
                 count = 0;
             }

@@ -351,7 +351,7 @@ internal static class AviFile
                     int frames = r.ReadInt32();
                     // Frames times microseconds per frame: 45 frames at 66666 give about 3.0
                     // seconds.
-                    if (micros > 0 && frames > 0) duration = (frames * micros) / 1000000f;
+                    if (micros > 0 && frames > 0) duration = ((long)frames * micros) / 1000000f;
                 }
                 else if (tag == "strh" && size >= 40 && ReadFourCC(r) == "vids")
                 {

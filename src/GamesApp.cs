@@ -183,9 +183,9 @@ namespace CompanyPhone
         #region —— 流程
 
         /// <summary>
-        /// Only the menu is rebuilt on show. An open game page stays as it was.
+        /// Only the menu is rebuilt on show. An open game page stays as it was and takes the keys again.
         /// </summary>
-        internal override void OnShow() { if (game < 0) ShowMenu(); }
+        internal override void OnShow() { if (game < 0) ShowMenu(); else PhoneUI.SetTyping(true); }
         /// <summary>
         /// Hiding during a round drops the state to Ready. The next Begin then calls ResetRound, so
         /// the round is discarded rather than resumed.

@@ -109,6 +109,7 @@ namespace CompanyPhone
             if (!player.Load(avi))
             {
                 image.texture = poster;
+                if (poster != null && poster.height > 0) fitter.aspectRatio = (float)poster.width / poster.height;
                 isVideo = false;
                 Open();
                 return false;

@@ -4,8 +4,8 @@
  * components, then sends the hello. Each frame, Update runs the network queue, server, avatar,
  * call, audio, video, picture and feed ticks in a fixed order, then reads hotkeys. Other code
  * plays sounds through the static Play2D, PlayTone and SetRingback helpers, which return early
- * while no session exists. OnDestroy unregisters networking and resets modules again, so Shutdown
- * followed by Create starts a fresh session.
+ * while no session exists. OnDestroy unregisters networking and resets modules again, unless a
+ * newer session already exists, so Shutdown followed by Create starts a fresh session.
  */
 using BepInEx.Logging;
 using GameNetcodeStuff;
@@ -93,6 +93,8 @@ namespace CompanyPhone
         private void OnDestroy()
         {
             if (Instance == this) Instance = null;
+            // A session created since Shutdown owns the network and the modules now.
+            else if (Instance != null) return;
             PhoneNet.Unregister();
             PhoneAvatar.ClearAll();
             VideoCall.Reset();

@@ -160,8 +160,9 @@ namespace CompanyPhone
                 readbackPending = true;
                 UnityEngine.Rendering.AsyncGPUReadback.Request(tex, 0, req =>
                 {
+                    if (session != sendSession) return;
                     readbackPending = false;
-                    if (session != sendSession || req.hasError) return;
+                    if (req.hasError) return;
                     SendFrame(callId, req.GetData<byte>(0).ToArray(), req.width, req.height);
                 });
             }

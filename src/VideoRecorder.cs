@@ -212,7 +212,7 @@ namespace CompanyPhone
             {
                 byte[] jpg;
                 try { jpg = ImageConversion.EncodeArrayToJPG(raw, GraphicsFormat.R8G8B8A8_UNorm, Width, Height, 0, Quality); }
-                catch (Exception) { workerEncodeBroken = true; lock (gate) mainThreadEncode.Enqueue((slot, raw)); return; }
+                catch (Exception) { workerEncodeBroken = true; lock (gate) { if (mySession == session) mainThreadEncode.Enqueue((slot, raw)); else pendingEncodes--; } return; }
                 lock (gate)
                 {
                     // A result from an older session is discarded, but the counter still drops.

@@ -60,6 +60,8 @@ namespace Tests
             Assert.InRange(avi.Frames.Count, 20, 24);
             Assert.Equal(22050, avi.SampleRate);
             Assert.Contains(avi.AudioFloats(), f => f > 0.1f);
+            // A 16 kHz microphone second still fills a second of the track.
+            Assert.InRange(AudioCapture.Resample(new float[16000], 1, 16000, 22050).Length, 22049, 22050);
             Close(h);
         }
 

@@ -102,6 +102,7 @@ namespace Tests
             h.Run("key P");
             Assert.True(PhoneUI.Instance.IsOpen);
             Assert.Contains("Scrap Worm", h.Run("screen"));
+            Assert.True(h.Local.isTypingChat);
             Close(h);
         }
 

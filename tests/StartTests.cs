@@ -1,5 +1,6 @@
 using System.IO;
 using CompanyPhone;
+using Example;
 using Xunit;
 
 namespace Tests
@@ -23,6 +24,18 @@ namespace Tests
             string screen = h.Run("screen");
             Assert.Contains("[Messages (messages)]", screen);
             Assert.Contains("[Settings (settings)]", screen);
+            h.Run("key Escape");
+        }
+
+        [Fact]
+        public void ASessionShutAndCreatedInOneFrameStaysJoinedToTheHost()
+        {
+            Host h = World.Bought();
+            PhoneSession.Shutdown();
+            PhoneSession.Create();
+            h.Frame(30);
+            h.Run("key P");
+            Assert.Contains("[Messages (messages)]", h.Run("screen"));
             h.Run("key Escape");
         }
 
