@@ -88,7 +88,7 @@ internal static class PhoneClient
     {
         // The version string sent here is the same one the Config case compares the host's version
         // against.
-        PhoneNet.ToServer(Op.Hello, w => w.Write("1.1.1"));
+        PhoneNet.ToServer(Op.Hello, w => w.Write(Plugin.Version));
     }
 
     // A chunk is only taken when its length fits the rest of the message and its index lies within its total.
@@ -124,7 +124,7 @@ internal static class PhoneClient
                 }
 
                 // A version mismatch only logs a warning; the config is still applied.
-                if (HostVersion != "1.1.1")
+                if (HostVersion != Plugin.Version)
                     Plugin.Log.LogWarning($"Host runs CompanyPhone {HostVersion}, you run 1.1.1. Please use the same version.");
 
                 var changed = unlocked != Unlocked;
@@ -248,15 +248,14 @@ internal static class PhoneClient
             {
                 var pid = r.ReadInt32();
                 var mode = (ProfilePics.Mode)r.ReadByte();
-                var mediaId = r.ReadInt32();
-                var w = r.ReadUInt16();
-                var h = r.ReadUInt16();
-                var total = r.ReadInt32();
-                // Profile picture payloads arrive in one piece rather than in chunks, limited to 0
-                // to 1000 bytes.
-                if (total < 0 || total > 1000) break;
-                var bytes = r.ReadBytes(total);
-                ProfilePics.OnReceived(pid, mode, mediaId, w, h, bytes);
+                var version = r.ReadInt32();
+                var index = r.ReadUInt16();
+                var count = r.ReadUInt16();
+                var len = r.ReadInt32();
+                // Each profile picture chunk is limited to 0 to MaxChunk bytes.
+                if (len < 0 || len > PhoneNet.MaxChunk) break;
+                var bytes = r.ReadBytes(len);
+                ProfilePics.OnReceived(pid, mode, version, index, count, bytes);
                 break;
             }
 
@@ -268,8 +267,8 @@ internal static class PhoneClient
                 var author = r.ReadInt32();
                 var kind = (MediaKind)r.ReadByte();
                 var caption = r.ReadString();
-                var authorName = r.ReadString();
-                Feed.OnPost(id, author, kind, caption, authorName);
+                var time = r.ReadString();
+                Feed.OnPost(id, author, kind, caption, time);
                 break;
             }
             case Op.FeedThumbBc:
@@ -291,13 +290,13 @@ internal static class PhoneClient
             case Op.FeedLikesBc:
             {
                 var postId = r.ReadInt32();
-                var likes = r.ReadInt32();
-                var mine = r.ReadBoolean();
+                var who = r.ReadInt32();
+                var on = r.ReadBoolean();
                 var count = r.ReadInt32();
                 var likers = new List<int>();
                 // At most 256 liker ids are read; any beyond that stay unread.
                 for (var i = 0; i < count && i < 256; i++) likers.Add(r.ReadInt32());
-                Feed.OnLikes(postId, likes, mine, likers);
+                Feed.OnLikes(postId, who, on, likers);
                 break;
             }
             case Op.FeedCommentBc:
@@ -306,9 +305,9 @@ internal static class PhoneClient
                 var id = r.ReadInt32();
                 var author = r.ReadInt32();
                 var text = r.ReadString();
-                var authorName = r.ReadString();
-                var mine = r.ReadBoolean();
-                Feed.OnComment(postId, id, author, text, authorName, mine);
+                var time = r.ReadString();
+                var isNew = r.ReadBoolean();
+                Feed.OnComment(postId, id, author, text, time, isNew);
                 break;
             }
             case Op.FeedDeleteBc:
@@ -318,13 +317,13 @@ internal static class PhoneClient
             }
             case Op.ScoresBc:
             {
-                var playerId = r.ReadInt32();
+                var game = r.ReadInt32();
                 var count = r.ReadInt32();
-                var scores = new List<(int Game, int Score)>();
-                // At most 64 pairs are read, each as a game id followed by its score.
+                var scores = new List<(int Who, int Score)>();
+                // At most 64 pairs are read, each as a player slot followed by its score.
                 for (var i = 0; i < count && i < 64; i++)
                     scores.Add((r.ReadInt32(), r.ReadInt32()));
-                GameScores.OnScores(playerId, scores);
+                GameScores.OnScores(game, scores);
                 break;
             }
         }

@@ -276,11 +276,11 @@ namespace CompanyPhone
 
                 // Targets that disconnected after queueing are dropped, and nothing is sent if
                 // none remain.
-                var live = new List<ulong>(p.Targets.Length);
+                var connected = new List<ulong>(p.Targets.Length);
                 foreach (ulong id in p.Targets)
-                    if (NM.ConnectedClients.ContainsKey(id)) live.Add(id);
-                if (live.Count > 0)
-                    mgr.SendNamedMessage(ClientChannel, live, writer, NetworkDelivery.ReliableSequenced);
+                    if (NM.ConnectedClients.ContainsKey(id)) connected.Add(id);
+                if (connected.Count > 0)
+                    mgr.SendNamedMessage(ClientChannel, connected, writer, NetworkDelivery.ReliableSequenced);
             }
         }
 

@@ -253,9 +253,9 @@ namespace CompanyPhone
                 {
                     // This is a phone number, not a player slot; StartCall looks it up in
                     // playerByNumber.
-                    int target = r.ReadInt32();
+                    int number = r.ReadInt32();
                     if (player < 0) break;
-                    StartCall(player, target);
+                    StartCall(player, number);
                     break;
                 }
                 case Op.CallAnswer:
@@ -323,7 +323,7 @@ namespace CompanyPhone
                     int n = r.ReadInt32();
                     // The length is checked before ReadBytes, so a negative or oversized count
                     // drops the packet without reading it.
-                    if (n < 0 || n > 1000) break;
+                    if (n < 0 || n > PhoneNet.MaxChunk) break;
                     var data = r.ReadBytes(n);
 
                     // Only to the other party and only from a caller who is actually
@@ -357,7 +357,7 @@ namespace CompanyPhone
                     byte kind = r.ReadByte();
                     if (player < 0) break;
                     // Text is cut to 300 characters. The media id and kind are relayed unchanged.
-                    if (text.Length > 300) text = text[..300];
+                    if (text.Length > PhoneChat.MaxLength) text = text[..PhoneChat.MaxLength];
 
                     PhoneNet.ToClients(Op.ChatBc, w =>
                     {
@@ -373,7 +373,7 @@ namespace CompanyPhone
                     int to = r.ReadInt32();
                     ushort index = r.ReadUInt16(), count = r.ReadUInt16();
                     int n = r.ReadInt32();
-                    if (n < 0 || n > 1000) break;
+                    if (n < 0 || n > PhoneNet.MaxChunk) break;
                     var data = r.ReadBytes(n);
                     if (player < 0) break;
 
@@ -400,7 +400,7 @@ namespace CompanyPhone
                     int mediaId = r.ReadInt32();
                     ushort index = r.ReadUInt16(), count = r.ReadUInt16();
                     int n = r.ReadInt32();
-                    if (n < 0 || n > 1000) break;
+                    if (n < 0 || n > PhoneNet.MaxChunk) break;
                     var data = r.ReadBytes(n);
                     // The chunk count is capped so a poster cannot exceed MaxThumbChunks.
                     // ChatVideoFor gives null if another player already owns this media id or
@@ -475,7 +475,7 @@ namespace CompanyPhone
                     int version = r.ReadInt32();
                     ushort index = r.ReadUInt16(), count = r.ReadUInt16();
                     int n = r.ReadInt32();
-                    if (n < 0 || n > 1000) break;
+                    if (n < 0 || n > PhoneNet.MaxChunk) break;
                     var data = r.ReadBytes(n);
                     // Rejects pictures announced with more than MaxProfileChunks pieces before any
                     // assembly starts.
@@ -489,7 +489,7 @@ namespace CompanyPhone
                     byte part = r.ReadByte();
                     ushort index = r.ReadUInt16(), count = r.ReadUInt16();
                     int n = r.ReadInt32();
-                    if (n < 0 || n > 1000) break;
+                    if (n < 0 || n > PhoneNet.MaxChunk) break;
                     var data = r.ReadBytes(n);
                     if (player < 0) break;
                     OnFeedChunk(player, postId, part, index, count, data);
@@ -507,17 +507,17 @@ namespace CompanyPhone
                 case Op.FeedLike:
                 {
                     int postId = r.ReadInt32();
-                    bool likeThumb = r.ReadBoolean();
+                    bool on = r.ReadBoolean();
                     var post = FindPost(postId);
                     if (post == null || player < 0) break;
                     // A like that already holds, or an unlike that already holds, changes nothing
                     // and sends nothing.
-                    if (likeThumb == post.Likes.Contains(player)) break;
-                    if (likeThumb) post.Likes.Add(player);
+                    if (on == post.Likes.Contains(player)) break;
+                    if (on) post.Likes.Add(player);
                     else post.Likes.Remove(player);
                     // The full like list goes to everyone, with who and on naming the change that
                     // caused it.
-                    SendLikes(post, player, likeThumb, null);
+                    SendLikes(post, player, on, null);
                     break;
                 }
                 case Op.FeedComment:
@@ -531,7 +531,7 @@ namespace CompanyPhone
                     // never holds more than 60.
                     text = (text ?? "").Trim();
                     if (text.Length == 0) break;
-                    if (text.Length > 150) text = text[..150];
+                    if (text.Length > Feed.MaxComment) text = text[..Feed.MaxComment];
                     if (post.Comments.Count >= 60) post.Comments.RemoveAt(0);
 
                     var cm = new FeedComment
@@ -622,8 +622,7 @@ namespace CompanyPhone
             }
             foreach (var c in calls.Values)
             {
-                var call = c;
-                PhoneNet.ToClient(Op.CallUpdate, w => call.Write(w), client);
+                PhoneNet.ToClient(Op.CallUpdate, w => c.Write(w), client);
             }
             foreach (var kv in music)
             {
@@ -631,8 +630,8 @@ namespace CompanyPhone
                 var (key, time, at) = kv.Value;
                 // Moves the stored position forward by the time since it was reported: a track at
                 // 30 s reported at 100 s is sent to a joiner at 112 s as 42 s.
-                float now = time + (Time.realtimeSinceStartup - at);
-                PhoneNet.ToClient(Op.MusicBc, w => { w.Write(player); w.Write(key); w.Write(now); }, client);
+                float position = time + (Time.realtimeSinceStartup - at);
+                PhoneNet.ToClient(Op.MusicBc, w => { w.Write(player); w.Write(key); w.Write(position); }, client);
             }
             foreach (var kv in profiles)
                 if (kv.Value.Version != 0) SendProfile(kv.Key, kv.Value, one);
@@ -664,7 +663,7 @@ namespace CompanyPhone
             {
                 // The version string leads the packet, followed by the unlock flag and the host's
                 // settings in a fixed order that the reader must match.
-                w.Write("1.1.1");
+                w.Write(Plugin.Version);
                 w.Write(u); w.Write(radar); w.Write(timeout); w.Write(ringNoise); w.Write(musicNoise);
                 w.Write(battery); w.Write(chargeMinutes);
             }, targets);
@@ -1257,7 +1256,7 @@ namespace CompanyPhone
             if (up.ThumbData == null || up.MediaData == null || FindPost(postId) != null) return;
 
             caption = (caption ?? "").Trim();
-            if (caption.Length > 200) caption = caption[..200];
+            if (caption.Length > Feed.MaxCaption) caption = caption[..Feed.MaxCaption];
 
             var post = new SrvPost
             {

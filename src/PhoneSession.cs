@@ -12,7 +12,6 @@ using GameNetcodeStuff;
 using System;
 using Unity.Netcode;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace CompanyPhone
 {
@@ -116,10 +115,10 @@ namespace CompanyPhone
             {
                 // The mixer group may become available only after the session starts, so it is
                 // checked every frame and given to each source only while that source has none.
-                if ((Object)PhoneMaterials.MixerGroup != null)
+                if (PhoneMaterials.MixerGroup != null)
                 {
-                    if ((Object)sfx2D.outputAudioMixerGroup == null) sfx2D.outputAudioMixerGroup = PhoneMaterials.MixerGroup;
-                    if ((Object)tone2D.outputAudioMixerGroup == null) tone2D.outputAudioMixerGroup = PhoneMaterials.MixerGroup;
+                    if (sfx2D.outputAudioMixerGroup == null) sfx2D.outputAudioMixerGroup = PhoneMaterials.MixerGroup;
+                    if (tone2D.outputAudioMixerGroup == null) tone2D.outputAudioMixerGroup = PhoneMaterials.MixerGroup;
                 }
                 PhoneNet.Process();
                 PhoneServer.Tick();
@@ -213,7 +212,7 @@ namespace CompanyPhone
 
         internal static void Play2D(AudioClip clip, float volume = 1f)
         {
-            if ((Object)Instance == null || (Object)clip == null) return;
+            if (Instance == null || clip == null) return;
             Instance.sfx2D.PlayOneShot(clip, volume);
         }
 
@@ -226,7 +225,7 @@ namespace CompanyPhone
 
         internal static void PlayTone(AudioClip clip, bool loop = false)
         {
-            if ((Object)Instance == null || (Object)clip == null) return;
+            if (Instance == null || clip == null) return;
             AudioSource src = Instance.tone2D;
             // Clearing the flag means a later SetRingback(false) leaves this tone playing, while
             // SetRingback(true) would restart ringback over it.
@@ -240,7 +239,7 @@ namespace CompanyPhone
 
         internal static void SetRingback(bool on)
         {
-            if ((Object)Instance == null) return;
+            if (Instance == null) return;
             AudioSource src = Instance.tone2D;
             // The flag makes repeated calls with the same value do nothing, so ringback is not
             // restarted on each call.
@@ -257,7 +256,7 @@ namespace CompanyPhone
             {
                 Instance.ringbackOn = false;
                 // Stops only if the source still holds the ringback clip.
-                if ((Object)src.clip == (Object)PhoneSynth.RingBack) src.Stop();
+                if (src.clip == PhoneSynth.RingBack) src.Stop();
             }
         }
 
@@ -278,7 +277,7 @@ namespace CompanyPhone
                 if (InRound && HUDManager.Instance != null)
                 {
                     TimeOfDay tod = TimeOfDay.Instance;
-                    return HUDManager.Instance.GetClockTimeFormatted(tod.normalizedTimeOfDay, (float)tod.numberOfHours, false);
+                    return HUDManager.Instance.GetClockTimeFormatted(tod.normalizedTimeOfDay, tod.numberOfHours, false);
                 }
             }
             catch { }
