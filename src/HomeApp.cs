@@ -27,7 +27,7 @@ internal sealed class HomeApp : PhoneApp
     /// </summary>
     private readonly Dictionary<PhoneApp, (Image dot, Text count)> badges = new();
     private Text bigClock;
-    private Text dateLine;
+    private Text locationLine;
     /// <summary>
     /// Seconds until the next clock redraw; at zero or below, the next Tick redraws at once.
     /// </summary>
@@ -39,26 +39,25 @@ internal sealed class HomeApp : PhoneApp
 
         bigClock = UIK.Label(Root, "--:--", 64, Color.white, style: FontStyle.Bold);
         UIK.Row(bigClock.rectTransform, 26, 80);
-        dateLine = UIK.Label(Root, "", 19, new Color(1, 1, 1, 0.85f));
-        UIK.Row(dateLine.rectTransform, 104, 30, 20, 20);
+        locationLine = UIK.Label(Root, "", 19, new Color(1, 1, 1, 0.85f));
+        UIK.Row(locationLine.rectTransform, 104, 30, 20, 20);
 
         int i = 0;
         foreach (PhoneApp app in UI.HomeApps)
         {
-            PhoneApp a = app;
             // Four columns per row: index 5 gives column 1, row 1, so its cell starts at x = 103,
             // y = 286.
             int col = i % 4;
             int row = i / 4;
             // Icon-led cell: ~70px icon on top, small label beneath.
-            var b = UIK.Btn(Root, a.Key, UIK.Clear, 18, () => UI.Show(a));
+            var b = UIK.Btn(Root, app.Key, UIK.Clear, 18, () => UI.Show(app));
             UIK.Place((RectTransform)b.transform, col * 99f + 4f, 168f + row * 118f, 91f, 112f);
-            var icon = UIK.Icon(b.transform, PhoneAssets.GetSprite(a.Icon));
+            var icon = UIK.Icon(b.transform, PhoneAssets.GetSprite(app.Icon));
             icon.rectTransform.anchorMin = icon.rectTransform.anchorMax = new Vector2(0.5f, 1);
             icon.rectTransform.pivot = new Vector2(0.5f, 1);
             icon.rectTransform.anchoredPosition = new Vector2(0, -6);
             icon.rectTransform.sizeDelta = new Vector2(70, 70);
-            var title = UIK.Label(b.transform, a.Title, 15, Color.white, anchor: TextAnchor.UpperCenter);
+            var title = UIK.Label(b.transform, app.Title, 15, Color.white, anchor: TextAnchor.UpperCenter);
             title.horizontalOverflow = HorizontalWrapMode.Overflow; // never clipped, may spill a cell's width
             UIK.Row(title.rectTransform, 80, 26, -6, -6);
             var sh = title.gameObject.AddComponent<Shadow>();
@@ -76,7 +75,7 @@ internal sealed class HomeApp : PhoneApp
             UIK.Fill(count.rectTransform);
             // Hidden until RefreshBadges finds a count above zero.
             dot.gameObject.SetActive(false);
-            badges[a] = (dot, count);
+            badges[app] = (dot, count);
             i++;
         }
     }
@@ -110,11 +109,11 @@ internal sealed class HomeApp : PhoneApp
         if (timer > 0) return;
         timer = 0.5f;
         bigClock.text = PhoneSession.ClockText();
-        dateLine.text = DateLine();
+        locationLine.text = LocationLine();
     }
 
     /// <summary>Planet and weather during a round, otherwise the orbit note and the planet.</summary>
-    internal static string DateLine()
+    internal static string LocationLine()
     {
         var s = StartOfRound.Instance;
         // Returns an empty line until both the round manager and a current level exist.

@@ -89,9 +89,9 @@ namespace CompanyPhone
                 Mathf.RoundToInt(size * 0.45f), Color.white, TextAnchor.MiddleCenter, FontStyle.Bold);
             UIK.Fill(init.rectTransform);
 
-            // Player indices 0 and up, and the value -2, get a picture; the default -1 keeps only
+            // Player indices 0 and up, and AvatarPic.Me, get a picture; the default -1 keeps only
             // the letter.
-            if (player >= 0 || player == -2)
+            if (player >= 0 || player == AvatarPic.Me)
             {
                 AvatarPic.Attach(img, player);
             }

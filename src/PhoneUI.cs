@@ -848,7 +848,7 @@ namespace CompanyPhone
         internal void LeaveCallScreen()
         {
             if (InCall) { Show(CallScreen); return; }
-            Show(lastApp != null && !(lastApp is CallApp) && !(lastApp is CameraApp) ? lastApp : (PhoneApp)Home);
+            Show(lastApp != null && !(lastApp is CallApp) && !(lastApp is CameraApp) ? lastApp : Home);
         }
 
         /// <summary>

@@ -44,9 +44,9 @@ namespace CompanyPhone
             // ---- avatar editor -------------------------------------------------
             RectTransform avRow = UIK.Item(list, "Avatar", 138);
             UIK.Fill(UIK.Box(avRow, "Bg", UIK.Card).rectTransform);
-            var portrait = MyPhone.Local;
-            string own = portrait != null ? portrait.playerUsername : "?";
-            UIK.Place(Avatar(avRow, own, 70, UIK.Blue, -2).rectTransform, 14, 14, 70, 70);
+            var localPlayer = MyPhone.Local;
+            string own = localPlayer != null ? localPlayer.playerUsername : "?";
+            UIK.Place(Avatar(avRow, own, 70, UIK.Blue, AvatarPic.Me).rectTransform, 14, 14, 70, 70);
             UIK.Place(UIK.Label(avRow, Loc.Get("set.avatar"), 19, UIK.Text, TextAnchor.MiddleLeft, FontStyle.Bold).rectTransform,
                 98, 16, 260, 30);
             UIK.Place(UIK.Label(avRow, Loc.Get("set.avatar.hint"), 14, UIK.Sub, TextAnchor.UpperLeft).rectTransform,
