@@ -277,11 +277,11 @@ namespace CompanyPhone
             if (VideoRecorder.Instance != null && VideoRecorder.Instance.Recording) d.Flags |= PhoneFlags.Recording;
             if (VideoCall.Sending) d.Flags |= PhoneFlags.VideoCall;
             // A game flag is sent only when no phone music is playing and game music is on. An
-            // active game other than 0 or 1 sets no flag.
+            // active game other than Worm or Runner sets no flag.
             if (ui != null && ui.IsOpen && Usable && MusicKey == null && PhoneConfig.GameMusic.Value && ui.Current is GamesApp g)
             {
-                if (g.ActiveGame == 0) d.Flags |= PhoneFlags.GameWorm;
-                else if (g.ActiveGame == 1) d.Flags |= PhoneFlags.GameRunner;
+                if (g.ActiveGame == GameScores.Worm) d.Flags |= PhoneFlags.GameWorm;
+                else if (g.ActiveGame == GameScores.Runner) d.Flags |= PhoneFlags.GameRunner;
             }
             d.Screen = ui != null && Usable ? ui.CurrentScreenMode : ScreenMode.Off;
             // Settings are clamped into a byte's range before the cast, so an out-of-range value

@@ -484,8 +484,8 @@ internal sealed class PhoneAvatar : MonoBehaviour
         // A game tune is wanted only while the phone is usable and no music key is set; the runner
         // flag is checked before the worm flag.
         string? wanted = has && musicKey == null
-            ? st.Has(PhoneFlags.GameRunner) ? "BoomboxMusic5Zedfox"
-            : st.Has(PhoneFlags.GameWorm) ? "BoomboxMusic3"
+            ? st.Has(PhoneFlags.GameRunner) ? GamesApp.RunnerSong
+            : st.Has(PhoneFlags.GameWorm) ? GamesApp.WormSong
             : null
             : null;
         if (wanted == null)
@@ -571,8 +571,8 @@ internal sealed class PhoneAvatar : MonoBehaviour
         PlayerControllerB p = Player;
         // The model shows only with an empty hand or a pocketed item, the config on, the phone in
         // use and an item holder present.
-        bool pivotShows = p.currentlyHeldObjectServer == null || p.currentlyHeldObjectServer.isPocketed;
-        bool show = PhoneConfig.ShowPhoneInHand.Value && InUse(st, has) && pivotShows && p.serverItemHolder != null;
+        bool handFree = p.currentlyHeldObjectServer == null || p.currentlyHeldObjectServer.isPocketed;
+        bool show = PhoneConfig.ShowPhoneInHand.Value && InUse(st, has) && handFree && p.serverItemHolder != null;
 
         // Built lazily the first time it should show, then shown and hidden with SetActive rather
         // than rebuilt.

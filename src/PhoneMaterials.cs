@@ -96,11 +96,11 @@ namespace CompanyPhone
             Led = MakeLit(lit, walkieMat, PhoneAssets.Hex("fff1c9", 1f), 0f, 0.8f);
 
             // The screen material is based on the ship's map screen material if there is one
-            var mats = sor != null && sor.mapScreen != null ? sor.mapScreen.onScreenMat : null;
-            if (mats != null)
+            var mapScreenMat = sor != null && sor.mapScreen != null ? sor.mapScreen.onScreenMat : null;
+            if (mapScreenMat != null)
             {
-                screenTemplate = new Material(mats) { name = "CompanyPhone_Screen" };
-                Plugin.Debug("Screen material based on '" + mats.name + "' (shader " + mats.shader?.name + ").");
+                screenTemplate = new Material(mapScreenMat) { name = "CompanyPhone_Screen" };
+                Plugin.Debug("Screen material based on '" + mapScreenMat.name + "' (shader " + mapScreenMat.shader?.name + ").");
             }
             else if (lit != null)
             {
@@ -206,8 +206,7 @@ namespace CompanyPhone
             // on the others.
             Init();
             if (screenTemplate == null) return null;
-            var m = new Material(screenTemplate) { name = "CompanyPhone_ScreenInstance" };
-            return m;
+            return new Material(screenTemplate) { name = "CompanyPhone_ScreenInstance" };
         }
 
         /// <summary>

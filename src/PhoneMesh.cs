@@ -64,14 +64,14 @@ namespace CompanyPhone
             // Caps are drawn as fans around their own centre vertex.
             foreach (float z in new[] { front, back })
             {
-                var n3 = z > 0 ? Vector3.forward : Vector3.back;
-                int ci = b.Add(new Vector3(0, 0, z), n3, new Vector2(0.5f, 0.5f));
+                var capNormal = z > 0 ? Vector3.forward : Vector3.back;
+                int ci = b.Add(new Vector3(0, 0, z), capNormal, new Vector2(0.5f, 0.5f));
                 int ring = b.V.Count;
                 foreach (Vector2 p in o)
-                    b.Add(new Vector3(p.x, p.y, z), n3, new Vector2(p.x / w + 0.5f, p.y / h + 0.5f));
+                    b.Add(new Vector3(p.x, p.y, z), capNormal, new Vector2(p.x / w + 0.5f, p.y / h + 0.5f));
                 // The modulo makes the last fan triangle close back onto outline point 0.
                 for (int i = 0; i < n; i++)
-                    b.Tri(ci, ring + i, ring + (i + 1) % n, n3);
+                    b.Tri(ci, ring + i, ring + (i + 1) % n, capNormal);
             }
 
             // Sides, one quad per outline segment.

@@ -187,7 +187,7 @@ namespace CompanyPhone
         {
             if (mrBodyType == null || p == null) return null;
             var c = p.GetComponent(mrBodyType);
-            return c != null ? (Component)c : null;
+            return c != null ? c : null;
         }
 
         /// <summary>
@@ -267,18 +267,18 @@ namespace CompanyPhone
                 body.Clear();
                 seen.Clear();
                 var mod = GetBody(p);
-                var modelField = GetObject(mrModelField, mod);
-                var viewField = GetObject(mrViewModelField, mod);
+                var customModel = GetObject(mrModelField, mod);
+                var customViewModel = GetObject(mrViewModelField, mod);
                 // The custom model's view model renderers are forced off for this render.
-                if (viewField != null) ForceOff(viewField);
+                if (customViewModel != null) ForceOff(customViewModel);
 
                 // robloxOnly is true when a custom model is present or the game model is already
                 // disabled; then inactive cosmetics are never switched on, and only cosmetics that
                 // are already active are gathered.
-                bool robloxOnly = modelField != null || (model != null && !model.enabled);
+                bool robloxOnly = customModel != null || (model != null && !model.enabled);
                 // The game model joins the body only while enabled.
                 if (model != null && model.enabled) AddBody(model);
-                if (modelField != null) AddTree(modelField);
+                if (customModel != null) AddTree(customModel);
                 AddCosmetics(p, selfie && !robloxOnly);
 
                 if (selfie)
