@@ -468,9 +468,9 @@ internal static class CallAudio
         Channel ch = new Channel { From = from, Go = go, OneShot = one };
         for (int i = 0; i < MaxLoops; i++)
         {
-            AudioSource open = go.AddComponent<AudioSource>();
-            Setup2D(open);
-            ch.Spare.Add(open);
+            AudioSource spare = go.AddComponent<AudioSource>();
+            Setup2D(spare);
+            ch.Spare.Add(spare);
         }
 
         // Telephone band: the high and the low end cut.

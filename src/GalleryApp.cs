@@ -320,7 +320,7 @@ namespace CompanyPhone
             Texture2D loaded = item.Kind == MediaKind.Video ? null : MediaStore.LoadPhoto(item);
             try
             {
-                Texture src = loaded != null ? (Texture)loaded : MediaStore.Thumb(item);
+                Texture src = loaded != null ? loaded : MediaStore.Thumb(item);
                 bool ok = src != null && ProfilePics.SetPhoto(src);
                 // The ?. call skips the toast when there is no PhoneUI instance.
                 PhoneUI.Instance?.Toast(Loc.Get(ok ? "set.avatar.set" : "msg.failed"));

@@ -252,14 +252,13 @@ namespace CompanyPhone
         private static Texture2D ThumbFromJpg(byte[] jpg)
         {
             if (jpg == null) return null;
-            var small = new Texture2D(2, 2, TextureFormat.RGB24, false);
+            var decoded = new Texture2D(2, 2, TextureFormat.RGB24, false);
             try
             {
-                if (!ImageConversion.LoadImage(small, jpg)) return null;
-                var t = PhoneAssets.Downscale(small, ShareW, ShareH);
-                return t;
+                if (!ImageConversion.LoadImage(decoded, jpg)) return null;
+                return PhoneAssets.Downscale(decoded, ShareW, ShareH);
             }
-            finally { UnityEngine.Object.Destroy(small); }
+            finally { UnityEngine.Object.Destroy(decoded); }
         }
 
         // First frame for the grid; cached. Videos also read their length.
@@ -422,7 +421,7 @@ namespace CompanyPhone
             {
                 // Maps each output frame to the nearest source frame: with a 30 fps source, output
                 // frame 3 reads frame 3 * 30 / 10 = 9. Clamping keeps the last frames in range.
-                int n = Mathf.Clamp(Mathf.RoundToInt(i * avi.Fps / (float)ShareFps), 0, avi.Frames.Count - 1);
+                int n = Mathf.Clamp(Mathf.RoundToInt(i * avi.Fps / ShareFps), 0, avi.Frames.Count - 1);
                 // A frame that fails to decode leaves a null slot, filled later from the previous
                 // frame.
                 if (!ImageConversion.LoadImage(src, avi.Frame(n))) continue;
@@ -512,9 +511,9 @@ namespace CompanyPhone
             }
             // Output size comes from the header, or from the share bounds when the header gives 0;
             // a 1080x1920 source fits to 180x320.
-            FitInto(avi.Width > 0 ? avi.Width : ShareW, avi.Height > 0 ? avi.Height : ShareH, ShareW, ShareH, out int w2, out int h2);
+            FitInto(avi.Width > 0 ? avi.Width : ShareW, avi.Height > 0 ? avi.Height : ShareH, ShareW, ShareH, out int outW, out int outH);
             byte[] result = null;
-            try { result = AviFile.Write(frames, w2, h2, ShareFps, pcm, ShareRate, 8, 1); }
+            try { result = AviFile.Write(frames, outW, outH, ShareFps, pcm, ShareRate, 8, 1); }
             catch (Exception ex) { Plugin.Log.LogWarning("Could not build the shared video: " + ex.Message); }
             // The poster is passed even when Write failed, so the caller can destroy it.
             done(result, poster);

@@ -504,14 +504,14 @@ namespace CompanyPhone
                     w = Mathf.Max(dst.width, w / 2);
                     h = Mathf.Max(dst.height, h / 2);
 
-                    var tmp = RenderTexture.GetTemporary(new RenderTextureDescriptor(w, h, dst.graphicsFormat, 0));
-                    tmp.filterMode = FilterMode.Bilinear;
-                    Graphics.Blit(from, tmp);
+                    var half = RenderTexture.GetTemporary(new RenderTextureDescriptor(w, h, dst.graphicsFormat, 0));
+                    half.filterMode = FilterMode.Bilinear;
+                    Graphics.Blit(from, half);
                     // Only one temporary texture is held at a time; the previous one is released
                     // once it has been copied from.
                     if (temp != null) RenderTexture.ReleaseTemporary(temp);
-                    temp = tmp;
-                    from = tmp;
+                    temp = half;
+                    from = half;
                 }
 
                 Graphics.Blit(from, dst);

@@ -297,9 +297,9 @@ internal static class ProfilePics
     /// </summary>
     private static Texture SteamFor(int player)
     {
-        var all = StartOfRound.Instance;
-        if (all == null || all.allPlayerScripts == null || player >= all.allPlayerScripts.Length) return null;
-        var pl = all.allPlayerScripts[player];
+        var round = StartOfRound.Instance;
+        if (round == null || round.allPlayerScripts == null || player >= round.allPlayerScripts.Length) return null;
+        var pl = round.allPlayerScripts[player];
         if (pl == null) return null;
         var id = pl.playerSteamId;
         if (id == 0 || !SteamOk()) return null;

@@ -272,7 +272,7 @@ namespace CompanyPhone
             {
                 // Audio is taken as 22050 Hz mono: 3.0 seconds needs 66150 samples; longer audio
                 // is cut and shorter audio is padded with the zeros of the new array.
-                int wantSamples = Mathf.RoundToInt(duration * 22050f);
+                int wantSamples = Mathf.RoundToInt(duration * AudioCapture.Rate);
                 var trimmed = new float[wantSamples];
                 Array.Copy(audio, 0, trimmed, 0, Math.Min(wantSamples, audio.Length));
                 pcm = AudioCapture.ToPcm16(trimmed);
@@ -291,7 +291,7 @@ namespace CompanyPhone
                 {
                     // pcm may be null when there was no audio; the sound format is 22050 Hz,
                     // 16-bit, one channel.
-                    var avi = AviFile.Write(frames, Width, Height, Fps, pcm, 22050, 16, 1);
+                    var avi = AviFile.Write(frames, Width, Height, Fps, pcm, AudioCapture.Rate, 16, 1);
                     path = MediaStore.UniquePath(folder, baseName, ".avi");
                     System.IO.File.WriteAllBytes(path, avi);
                 }
