@@ -25,7 +25,7 @@ namespace CompanyPhone
 
         protected override void Build()
         {
-            var list = UIK.Scroll(Header(Title, out _), out var listContent, 8, 12, 10);
+            UIK.Scroll(Header(Title, out _), out var listContent, 8, 12, 10);
 
             var quota = UIK.Item(listContent, "Quota", 112);
             UIK.Fill(UIK.Box(quota, "Bg", UIK.Card, 18).rectTransform, 0, 0, 0, 0);

@@ -120,7 +120,7 @@ namespace CompanyPhone
                 {
                     // The thumbnail is scaled by Downscale with 180 and 320, then encoded at JPG
                     // quality 60; both the scaled copy and the source image are destroyed here.
-                    Texture2D small = PhoneAssets.Downscale(image, 180, 320);
+                    Texture2D small = PhoneAssets.Downscale(image, MediaStore.ShareW, MediaStore.ShareH);
                     if (small != null)
                     {
                         thumb = small.EncodeToJPG(60);
@@ -144,16 +144,13 @@ namespace CompanyPhone
                 int id = MediaStore.NewId();
                 // The thumbnail goes first; the full media is the bigger transfer.
                 int parts = SendParts(id, 0, thumb) + SendParts(id, 1, data);
-                // Metadata last, after all the bytes.
-                byte kindByte = (byte)kind;
-                string cap = caption;
                 // Metadata goes onto the same bulk channel after the bytes; the parts count is
                 // used only in the debug line.
                 PhoneNet.ToServerBulk(Op.FeedPost, w =>
                 {
                     w.Write(id);
-                    w.Write(kindByte);
-                    w.Write(cap);
+                    w.Write((byte)kind);
+                    w.Write(caption);
                 });
                 Uploading = true;
                 // The snapshot includes anything else already waiting on the bulk queue.
@@ -224,8 +221,7 @@ namespace CompanyPhone
             if (text.Length == 0) return;
             if (text.Length > MaxComment) text = text.Substring(0, MaxComment);
             int id = p.Id;
-            string t = text;
-            PhoneNet.ToServer(Op.FeedComment, w => { w.Write(id); w.Write(t); });
+            PhoneNet.ToServer(Op.FeedComment, w => { w.Write(id); w.Write(text); });
             PhoneSession.Play2D(PhoneSynth.Sent, 0.4f);
         }
 

@@ -130,7 +130,7 @@ namespace CompanyPhone
             Image inputBar = UIK.Box(dh, "InputBar", UIK.Card);
             UIK.BottomRow(inputBar.rectTransform, 0, 66, 0, 0);
             commentInput = PhoneTextField.Create(inputBar.transform, Loc.Get("feed.commentph"), 17, false);
-            commentInput.MaxLength = 150;
+            commentInput.MaxLength = Feed.MaxComment;
             UIK.Fill(commentInput.transform as RectTransform, 10, 10, 64, 10);
             // Pressing Enter and tapping the send button both go through SendComment.
             commentInput.OnSubmit = _ => SendComment();
@@ -172,7 +172,7 @@ namespace CompanyPhone
             UIK.Fill(UIK.Box(composePick.transform, "Shade", new Color(0, 0, 0, 0)).rectTransform);
 
             captionInput = PhoneTextField.Create(ch2, Loc.Get("feed.caption"), 18, true);
-            captionInput.MaxLength = 200;
+            captionInput.MaxLength = Feed.MaxCaption;
             // The caption sits at y 418, just below the pick frame (14 + 390 = 404). The post
             // button follows at 542 (418 + 110 + 14).
             UIK.Row(captionInput.transform as RectTransform, 418, 110, 16, 16);
@@ -639,8 +639,8 @@ namespace CompanyPhone
             }
 
             // Text that mentions the local player is drawn in the warning color.
-            bool me = PhoneChat.MentionsMe(text);
-            Text body = UIK.Label(row, text, 17, me ? UIK.Warn : UIK.Text, TextAnchor.UpperLeft);
+            bool mentionsMe = PhoneChat.MentionsMe(text);
+            Text body = UIK.Label(row, text, 17, mentionsMe ? UIK.Warn : UIK.Text, TextAnchor.UpperLeft);
             body.verticalOverflow = VerticalWrapMode.Overflow;
             float th = UIK.Measure(body, text, w - 12).y + 4;
             UIK.Place(body.rectTransform, 6, 21, w - 12, th);

@@ -251,12 +251,12 @@ namespace CompanyPhone
             int sig = 0;
             foreach (var kv in GameScores.Tables)
                 foreach (var e in kv.Value) unchecked { sig = sig * 31 + e.Item1 * 7 + e.Item2; }
-            unchecked { sig = sig * 31 + GameScores.Best(0) * 3 + GameScores.Best(1); }
+            unchecked { sig = sig * 31 + GameScores.Best(GameScores.Worm) * 3 + GameScores.Best(GameScores.Runner); }
             if (sig == menuSignature) return;
             menuSignature = sig;
             UIK.ClearChildren(menuContent);
-            GameCard(0, "game.worm", "game.worm.desc", PhoneAssets.Hex("2fbf71"));
-            GameCard(1, "game.runner", "game.runner.desc", PhoneAssets.Hex("3d8bfd"));
+            GameCard(GameScores.Worm, "game.worm", "game.worm.desc", PhoneAssets.Hex("2fbf71"));
+            GameCard(GameScores.Runner, "game.runner", "game.runner.desc", PhoneAssets.Hex("3d8bfd"));
         }
 
         private void GameCard(int id, string nameKey, string descKey, Color color)
@@ -271,7 +271,7 @@ namespace CompanyPhone
 
             var icon = UIK.Box(item, "Icon", color, 16);
             UIK.Place(icon.rectTransform, 14, 14, 64, 64);
-            UIK.Fill(UIK.Icon(icon.transform, PhoneAssets.GetSprite(id == 0 ? "g_worm" : "g_runner"), Color.white).rectTransform, 10, 10, 10, 10);
+            UIK.Fill(UIK.Icon(icon.transform, PhoneAssets.GetSprite(id == GameScores.Worm ? "g_worm" : "g_runner"), Color.white).rectTransform, 10, 10, 10, 10);
 
             UIK.Place(UIK.Label(item, Loc.Get(nameKey), 22, UIK.Text, TextAnchor.UpperLeft, FontStyle.Bold).rectTransform,
                 90, 14, 270, 30);
@@ -298,16 +298,16 @@ namespace CompanyPhone
             }
             for (int i = 0; i < rows; i++)
             {
-                // The local player's row is drawn bold in the warning colour when steam equals
+                // The local player's row is drawn bold in the warning colour when who equals
                 // MyPhone.Me.
-                var (steam, score) = scores[i];
-                bool me = steam == MyPhone.Me;
-                UIK.Place(UIK.Label(item, $"{i + 1}.  {UIK.Clip(PhoneCalls.PlayerName(steam))}", 15,
+                var (who, score) = scores[i];
+                bool me = who == MyPhone.Me;
+                UIK.Place(UIK.Label(item, $"{i + 1}.  {UIK.Clip(PhoneCalls.PlayerName(who))}", 15,
                     me ? UIK.Warn : UIK.Text, TextAnchor.MiddleLeft,
                     me ? FontStyle.Bold : FontStyle.Normal).rectTransform, 16, 178 + i * 26, 250, 26);
                 // Runner scores are distances and go through the game.m text. Worm scores are
                 // plain numbers.
-                string val = id == 1 ? Loc.Get("game.m", score) : score.ToString();
+                string val = id == GameScores.Runner ? Loc.Get("game.m", score) : score.ToString();
                 UIK.Place(UIK.Label(item, val, 15, me ? UIK.Warn : UIK.Sub, TextAnchor.MiddleRight,
                     FontStyle.Bold).rectTransform, 250, 178 + i * 26, 110, 26);
             }
@@ -325,7 +325,7 @@ namespace CompanyPhone
             gamePage.gameObject.SetActive(true);
             canvas?.Release();
 
-            if (id == 0)
+            if (id == GameScores.Worm)
             {
                 // 15*6 by 20*6 gives 90 by 120 pixels.
                 canvas = new PixelCanvas(WormCols * Cell, WormRows * Cell);
@@ -339,8 +339,8 @@ namespace CompanyPhone
                 UIK.Row(screenRt, 40, 240, 18, 18);
             }
             screen.texture = canvas.Tex;
-            wormPad.gameObject.SetActive(id == 0);
-            runnerPad.gameObject.SetActive(id == 1);
+            wormPad.gameObject.SetActive(id == GameScores.Worm);
+            runnerPad.gameObject.SetActive(id == GameScores.Runner);
 
             PhoneUI.SetTyping(true);
             ResetRound();
@@ -352,7 +352,7 @@ namespace CompanyPhone
         {
             score = 0;
             newBest = false;
-            if (game == 0) ResetWorm(); else ResetRunner();
+            if (game == GameScores.Worm) ResetWorm(); else ResetRunner();
         }
 
         /// <summary>
@@ -361,7 +361,7 @@ namespace CompanyPhone
         /// </summary>
         private void OnScreenTapped()
         {
-            if (state == State.Playing) { if (game == 1) Jump(); return; }
+            if (state == State.Playing) { if (game == GameScores.Runner) Jump(); return; }
             Begin();
         }
 
@@ -420,14 +420,14 @@ namespace CompanyPhone
                 // Unscaled time keeps both games independent of Time.timeScale. The 0.05 s cap
                 // keeps a frame hitch from moving the worm or runner by more than 50 ms at once.
                 float dt = Mathf.Min(Time.unscaledDeltaTime, 0.05f);
-                if (game == 0) TickWorm(dt); else TickRunner(dt);
+                if (game == GameScores.Worm) TickWorm(dt); else TickRunner(dt);
             }
             Draw();
         }
 
         private void ReadKeys(Keyboard kb)
         {
-            if (game == 0)
+            if (game == GameScores.Worm)
             {
                 // Arrow keys and WASD feed the same Turn calls. Several keys in one frame can
                 // queue up to two turns.
@@ -457,22 +457,22 @@ namespace CompanyPhone
         private void Draw()
         {
             if (canvas == null) return;
-            if (game == 0) DrawWorm(); else DrawRunner();
+            if (game == GameScores.Worm) DrawWorm(); else DrawRunner();
             canvas.Apply();
 
-            scoreText.text = game == 1 ? Loc.Get("game.m", score) : Loc.Get("game.score", score);
+            scoreText.text = game == GameScores.Runner ? Loc.Get("game.m", score) : Loc.Get("game.score", score);
 
             if (state == State.Ready)
-                overlay.text = Loc.Get("game.start") + "\n\n" + Loc.Get(game == 0 ? "game.keys.worm" : "game.keys.runner");
+                overlay.text = Loc.Get("game.start") + "\n\n" + Loc.Get(game == GameScores.Worm ? "game.keys.worm" : "game.keys.runner");
             else if (state == State.Over)
                 overlay.text = Loc.Get("game.over") + "\n"
-                    + (game == 1 ? Loc.Get("game.m", score) : Loc.Get("game.score", score))
+                    + (game == GameScores.Runner ? Loc.Get("game.m", score) : Loc.Get("game.score", score))
                     + (newBest ? "\n" + Loc.Get("game.newbest") : "") + "\n\n" + Loc.Get("game.again");
             else
                 overlay.text = "";
             // The overlay text is empty while playing. Outside play it uses size 15 for the runner
             // and 20 for the worm.
-            overlay.fontSize = state == State.Playing ? 22 : (game == 1 ? 15 : 20);
+            overlay.fontSize = state == State.Playing ? 22 : (game == GameScores.Runner ? 15 : 20);
         }
 
         #endregion
@@ -520,7 +520,7 @@ namespace CompanyPhone
         /// </summary>
         private void Turn(Vector2Int d)
         {
-            if (game != 0) return;
+            if (game != GameScores.Worm) return;
             if (state != State.Playing) { Begin(); return; }
             var current = turns.Count > 0 ? LastTurn() : dir;
             if (d == current || d == -current || turns.Count >= 2) return;
@@ -651,7 +651,7 @@ namespace CompanyPhone
 
         private void Jump()
         {
-            if (game != 1) return;
+            if (game != GameScores.Runner) return;
             if (state != State.Playing) { Begin(); return; }
             if (runY > 0.01f) return;                       // 双跳等于没起跳
             // An upward speed of 118 px/s against 300 px/s² of gravity gives an apex of about

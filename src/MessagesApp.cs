@@ -91,7 +91,7 @@ namespace CompanyPhone
             UIK.BottomRow(bar.rectTransform, 0, 66);
             UIK.Place(UIK.IconBtn(bar.transform, "g_photo", UIK.Card2, UIK.Text, 24, PickMedia).transform, 10, 10, 46, 46);
             input = PhoneTextField.Create(bar.transform, Loc.Get("msg.placeholder"), 17, false);
-            input.MaxLength = 300;
+            input.MaxLength = PhoneChat.MaxLength;
             UIK.Fill(input.transform, 64, 10, 64, 10);
             // Both submitting and the send button go through SendTyped, and every edit re-checks
             // mention suggestions.
@@ -227,16 +227,14 @@ namespace CompanyPhone
             keys.Insert(0, Crew);
             foreach (int key in keys)
             {
-                // Per-row copy of the key, used by the click closure.
-                int captured = key;
-                List<ChatMessage> thread = PhoneChat.Get(captured);
+                List<ChatMessage> thread = PhoneChat.Get(key);
                 ChatMessage last = thread.Count > 0 ? thread[thread.Count - 1] : null;
-                string title = PhoneChat.Title(captured);
-                Button row = UIK.ItemBtn(listContent, title, 74, UIK.Card, 16, () => OpenConversation(captured));
+                string title = PhoneChat.Title(key);
+                Button row = UIK.ItemBtn(listContent, title, 74, UIK.Card, 16, () => OpenConversation(key));
                 // The crew row gets a "C" avatar in the accent colour and passes -1. Player rows
                 // use their title and a per-player colour.
-                UIK.Place(Avatar(row.transform, captured == Crew ? "C" : title, 50,
-                    captured == Crew ? UIK.Accent : ColorFor(captured), captured == Crew ? -1 : captured).rectTransform,
+                UIK.Place(Avatar(row.transform, key == Crew ? "C" : title, 50,
+                    key == Crew ? UIK.Accent : ColorFor(key), key == Crew ? -1 : key).rectTransform,
                     12, 12, 50, 50);
                 UIK.Fill(UIK.Label(row.transform, title, 20, UIK.Text, TextAnchor.LowerLeft, FontStyle.Bold).rectTransform, 74, 6, 70, 38);
                 // With no messages, the preview shows the crew subtitle or the empty text.
@@ -244,13 +242,13 @@ namespace CompanyPhone
                 // name in the crew chat, and nothing in direct threads. Media with no text shows
                 // the photo or video label.
                 string preview = last == null
-                    ? (captured == Crew ? Loc.Get("msg.crewsub") : Loc.Get("msg.empty"))
-                    : (last.Mine ? Loc.Get("you") + ": " : (captured == Crew ? last.FromName + ": " : ""))
+                    ? (key == Crew ? Loc.Get("msg.crewsub") : Loc.Get("msg.empty"))
+                    : (last.Mine ? Loc.Get("you") + ": " : (key == Crew ? last.FromName + ": " : ""))
                         + (last.MediaId != 0 && string.IsNullOrEmpty(last.Text) ? MediaName(last.Kind) : last.Text);
                 UIK.Fill(UIK.Label(row.transform, UIK.Clip(preview, 34), 16, UIK.Sub, TextAnchor.UpperLeft).rectTransform, 74, 40, 70, 4);
                 if (last != null)
                     UIK.Fill(UIK.Label(row.transform, last.Time, 14, UIK.Sub, TextAnchor.UpperRight).rectTransform, 200, 10, 14, 40);
-                int unread = PhoneChat.UnreadOf(captured);
+                int unread = PhoneChat.UnreadOf(key);
                 if (unread > 0)
                 {
                     Image badge = UIK.Circle(row.transform, "Unread", UIK.Blue);
@@ -336,19 +334,19 @@ namespace CompanyPhone
                 UIK.Place(raw.rectTransform, 8, 8, width - 16, 284);
                 Button open = raw.gameObject.AddComponent<Button>();
                 raw.raycastTarget = true;
-                int captured = m.MediaId;
-                open.onClick.AddListener(() => OpenViewer(captured));
+                int mediaId = m.MediaId;
+                open.onClick.AddListener(() => OpenViewer(mediaId));
                 Image play = UIK.Icon(raw.transform, PhoneAssets.GetSprite("g_play"), new Color(1, 1, 1, 0.9f));
                 UIK.Center(play.rectTransform, 0, 0, 56, 56);
                 play.enabled = false;
                 if (m.Kind == MediaKind.Video)
                 {
-                    Text demand = UIK.Label(raw.transform, MediaStore.OnDemandStatus(captured), 15, Color.white, TextAnchor.LowerCenter, FontStyle.Bold);
+                    Text demand = UIK.Label(raw.transform, MediaStore.OnDemandStatus(mediaId), 15, Color.white, TextAnchor.LowerCenter, FontStyle.Bold);
                     UIK.Fill(demand.rectTransform, 6, 6, 6, 12);
                     Shadow sh = demand.gameObject.AddComponent<Shadow>();
                     sh.effectColor = new Color(0, 0, 0, 0.9f);
                     sh.effectDistance = new Vector2(1, -1);
-                    demandLabels.Add((captured, demand));
+                    demandLabels.Add((mediaId, demand));
                 }
                 // A cached image is shown at once, with the play icon only for video. Otherwise a
                 // dimmed placeholder at 0% is registered for Tick to fill in.
@@ -374,10 +372,10 @@ namespace CompanyPhone
                 Text text = UIK.Label(bubble.transform, m.Text, 19, m.Mine ? Color.white : UIK.Text, TextAnchor.UpperLeft);
                 text.verticalOverflow = VerticalWrapMode.Overflow;
                 Vector2 size = UIK.Measure(text, m.Text, 246);
-                float yy = height > 0 ? height - 2 : 9f;
+                float textTop = height > 0 ? height - 2 : 9f;
                 width = Mathf.Clamp(Mathf.Max(width, size.x + 26), 64, 270);
-                UIK.Place(text.rectTransform, 12, yy, width - 24, size.y + 4);
-                height = yy + size.y + 10;
+                UIK.Place(text.rectTransform, 12, textTop, width - 24, size.y + 4);
+                height = textTop + size.y + 10;
             }
             width = Mathf.Min(width, 270);
             b.anchorMin = b.anchorMax = new Vector2(m.Mine ? 1 : 0, 1);

@@ -350,15 +350,15 @@ namespace CompanyPhone
 
             // The button shows pause whenever a key is set, whatever MusicPlaying says.
             playIcon.sprite = PhoneAssets.GetSprite(current != null ? "g_pause" : "g_play");
-            var src2 = MySource;
+            var liveSource = MySource;
             // The library clip's length comes first, so a stopped track still shows its duration.
             float length = track != null && track.Clip != null ? track.Clip.length : 0f;
             float time = 0;
             // A live source overrides it with its own clip length and position.
-            if (current != null && src2 != null && src2.clip != null)
+            if (current != null && liveSource != null && liveSource.clip != null)
             {
-                length = src2.clip.length;
-                time = src2.time;
+                length = liveSource.clip.length;
+                time = liveSource.time;
             }
             else if (showing != null && showing == resumeKey)
             {

@@ -263,7 +263,7 @@ namespace CompanyPhone
                     // Only the values are read. A dictionary whose clips are its keys adds
                     // nothing.
                     foreach (object item in map.Values)
-                        if (item is AudioClip clip2) AddOne(clip2, Kind.Mod, f.mod);
+                        if (item is AudioClip valueClip) AddOne(valueClip, Kind.Mod, f.mod);
                 }
             }
         }
