@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 namespace CompanyPhone
 {
-    // Pantalla de la llamada (también pantalla de llamada entrante, saliente y fin).
+    // The call screen (also the screen for incoming, outgoing and ended calls).
     internal sealed class CallApp : PhoneApp
     {
         internal override string Key => "call";
@@ -23,9 +23,9 @@ namespace CompanyPhone
         /// </summary>
         internal override bool ShowInHome => false;
 
-        // Superficie del vídeo del interlocutor. En horizontal: rectángulo del ancho
-        // entero entre la barra y la zona de botones; en vertical: pantalla completa.
-        // Con mascara de recorte, para que el vídeo no se salga de la superficie.
+        // The other party's video surface. Landscape: a rectangle of the full
+        // width between the bar and the button area; portrait: full screen.
+        // With a clipping mask, so the video does not spill past the surface.
         private RawImage remoteImage;
         /// <summary>
         /// Tick rewrites its ratio and mode whenever the remote texture's orientation changes.
@@ -71,7 +71,7 @@ namespace CompanyPhone
             UIK.Fill(UIK.Box(Root, "CallBg", PhoneAssets.Hex("0f1b26")).rectTransform);
 
             // Superficie del interlocutor: arranca a pantalla completa en vertical;
-            // Tick la coloca entre la barra y los botones si el feed es horizontal.
+            // Tick places it between the bar and the buttons if the feed is landscape.
             remoteHolder = UIK.Node(Root, "Remote");
             UIK.Fill(remoteHolder);
             wideLayout = false;
@@ -120,7 +120,7 @@ namespace CompanyPhone
                 shadow.effectDistance = new Vector2(1, -1);
             }
 
-            // Miniatura propia, en la esquina superior derecha bajo la barra.
+            // Own thumbnail, in the top right corner below the bar.
             Image pipFrame = UIK.Box(Root, "Pip", Color.black, 14);
             pip = pipFrame.rectTransform;
             pip.anchorMin = pip.anchorMax = new Vector2(1f, 1f);
@@ -135,7 +135,7 @@ namespace CompanyPhone
             // Hidden until Tick has both an active camera and a local preview texture.
             pip.gameObject.SetActive(false);
 
-            // Botonera inferior, al modo de los iconos del móvil.
+            // Bottom button row, in the style of the phone's icons.
             incomingButtons = UIK.Node(Root, "Incoming");
             UIK.BottomRow(incomingButtons, 50, 130);
             // Decline sits on the left at -95 and answer on the right at +95.
@@ -268,7 +268,7 @@ namespace CompanyPhone
             bool turnOn = !call.HasVideo(Me);
             if (turnOn)
             {
-                // Siempre empieza con la cámara frontal (la de uso normal).
+                // Always starts with the front camera (the one in normal use).
                 VideoCall.Front = true;
             }
             PhoneCalls.SetVideo(call, turnOn);
@@ -291,7 +291,7 @@ namespace CompanyPhone
 
         internal override void OnShow()
         {
-            // Si llego a la pantalla con una llamada en curso, el mensaje de fin ya no viene a cuento.
+            // Arriving at the screen with a call in progress, the end message no longer applies.
             if (PhoneCalls.MyCall() != null || PhoneCalls.Pending)
             {
                 endedText = null;
@@ -306,9 +306,9 @@ namespace CompanyPhone
             return true;
         }
 
-        // Layout de la superficie del interlocutor según la orientación del feed.
-        // Horizontal: la superficie queda entre la barra y donde empiezan los
-        // botones, con la miniatura propia encima de ellos; vertical: pantalla completa.
+        // Layout of the other party's surface according to the feed's orientation.
+        // Landscape: the surface sits between the bar and where the
+        // buttons begin, with the own thumbnail above them; portrait: full screen.
         private void VideoLayout(bool wide)
         {
             // Wide: the holder spans the full width from 96 below the top to 290 above the bottom.
@@ -337,7 +337,7 @@ namespace CompanyPhone
             }
         }
 
-        // Llamada de vídeo: nombre y estado sobre el feed, nada de círculo ni números.
+        // Video call: name and status over the feed, no circle and no number.
         private void Layout(bool video)
         {
             // With video, name and status move into the shaded top band and are left-aligned.
@@ -425,8 +425,8 @@ namespace CompanyPhone
                 return;
             }
 
-            // Vídeo de la llamada: la superficie solo cuenta si pertenece a ESTA
-            // llamada; si no llegan fotogramas recientes se marca como pausado.
+            // Call video: the surface only counts if it belongs to THIS
+            // call; if no recent frames arrive, it is marked as paused.
             bool camera = active && c.HasVideo(me);
             bool remoteVideo = active && c.HasVideo(c.Other(me));
             bool surface = remoteVideo && VideoCall.Remote != null && VideoCall.RemoteCall == c.Id;
@@ -442,8 +442,8 @@ namespace CompanyPhone
                 {
                     remoteImage.texture = VideoCall.Remote;
                 }
-                // Si cambia de horizontal a vertical (y viceversa) a media llamada,
-                // en vertical cubre la superficie y en horizontal se ajusta dentro.
+                // If it switches from landscape to portrait (or back) mid-call,
+                // in portrait it covers the surface and in landscape it fits inside.
                 float ratio = VideoCall.Remote.height > 0 ? (float)VideoCall.Remote.width / VideoCall.Remote.height : 9f / 16f;
                 // The 0.001 tolerance avoids rewriting the fitter, and so laying it out again, on
                 // every frame.
@@ -480,7 +480,7 @@ namespace CompanyPhone
             if (showPip)
             {
                 pipImage.texture = VideoCall.LocalPreview;
-                // Con la cámara frontal se ve en espejo.
+                // With the front camera it is mirrored.
                 pipImage.uvRect = VideoCall.Front ? new Rect(1f, 0f, -1f, 1f) : new Rect(0f, 0f, 1f, 1f);
             }
 

@@ -31,7 +31,7 @@ namespace CompanyPhone
         private enum State { Ready, Playing, Over }
         private enum Pixel { Empty, Head, Body, Food }
 
-        // —— 界面 ——
+        // —— UI ——
         private RectTransform menuPage, gamePage, menuContent;
         private Text gameTitle, scoreText;
         private RawImage screen;
@@ -48,7 +48,7 @@ namespace CompanyPhone
         /// </summary>
         private float overAt;
 
-        // —— 贪吃蛇的数据 ——
+        // —— Worm data ——
         private const int WormCols = 15, WormRows = 20, Cell = 6;
         /// <summary>
         /// Cells run from the head at index 0 to the tail. Y grows downward, matching canvas
@@ -69,7 +69,7 @@ namespace CompanyPhone
         /// </summary>
         private float stepTimer, stepTime;
 
-        // —— 奔跑者的数据 ——
+        // —— Runner data ——
         private const int RunW = 120, RunH = 80;
         private const int Ground = 66;
         /// <summary>
@@ -109,9 +109,9 @@ namespace CompanyPhone
         /// </summary>
         private int menuSignature = int.MinValue;
 
-        #region —— 界面
+        #region —— UI
 
-        private int game = -1;                       // -1=菜单，0=蛇，1=奔跑者
+        private int game = -1;                       // -1=menu, 0=worm, 1=runner
 
         /// <summary>
         /// Creates both pages once. The game screen is itself a button, so a tap can start a round
@@ -160,7 +160,7 @@ namespace CompanyPhone
             var duck = UIK.TextBtn(runnerPad, Loc.Get("game.duck"), 20, UIK.Card2, Color.white, 18);
             UIK.Center(duck.transform, 90, 0, 160, 90);
 
-            // 按住按钮的语义 "hold"
+            // The button acts on "hold"
             var held = duck.gameObject.AddComponent<HoldButton>();
             // Pointer down sets duckHoldUntil to float.MaxValue, so the time check in ReadKeys
             // stays true. Release or leaving the button sets it to 0, which ends the duck.
@@ -180,7 +180,7 @@ namespace CompanyPhone
 
         #endregion
 
-        #region —— 流程
+        #region —— Flow
 
         /// <summary>
         /// Only the menu is rebuilt on show. An open game page stays as it was and takes the keys again.
@@ -238,7 +238,7 @@ namespace CompanyPhone
             screen.texture = null;
             gamePage.gameObject.SetActive(false);
             menuPage.gameObject.SetActive(true);
-            menuSignature = int.MinValue;        // 强制重建
+            menuSignature = int.MinValue;        // force a rebuild
             BuildMenu();
         }
 
@@ -371,7 +371,7 @@ namespace CompanyPhone
         /// </summary>
         private void Begin()
         {
-            if (state == State.Over && Time.unscaledTime - overAt < 0.6f) return;   // 防止手抖碰撞
+            if (state == State.Over && Time.unscaledTime - overAt < 0.6f) return;   // guards against a shaky double tap
             ResetRound();
             state = State.Playing;
             PhoneSession.Play2D(PhoneSynth.Click, 0.5f);
@@ -384,7 +384,7 @@ namespace CompanyPhone
             // Submit's result drives the new-best line on the game-over overlay.
             newBest = GameScores.Submit(game, score);
             PhoneSession.Play2D(PhoneSynth.Error, 0.6f);
-            menuSignature = int.MinValue;       // 强制重建菜单
+            menuSignature = int.MinValue;       // force a menu rebuild
         }
 
         /// <summary>
@@ -448,7 +448,7 @@ namespace CompanyPhone
 
         #endregion
 
-        #region —— 绘图
+        #region —— Drawing
 
         /// <summary>
         /// Repaints the whole canvas from game state on each call and uploads it. It then sets the
@@ -477,7 +477,7 @@ namespace CompanyPhone
 
         #endregion
 
-        #region —— 贪吃蛇
+        #region —— Worm
 
         /// <summary>
         /// Starts with three cells at x 5, 4 and 3 on row 10, head first, moving right, with a step
@@ -547,7 +547,7 @@ namespace CompanyPhone
         {
             stepTimer -= dt;
             if (stepTimer > 0) return;
-            stepTimer += stepTime;                                 // 如果我们错过了几步也进行了赔偿
+            stepTimer += stepTime;                                 // also makes up for steps we missed
 
             if (turns.Count > 0) dir = turns.Dequeue();
 
@@ -569,10 +569,10 @@ namespace CompanyPhone
                 score += 10;
                 // Starting from 0.16 s, each food takes off 0.004 s, so the 0.07 s floor is
                 // reached after 23 foods.
-                stepTime = Mathf.Max(0.07f, stepTime - 0.004f);    // 速度稍有增加，最低限度
+                stepTime = Mathf.Max(0.07f, stepTime - 0.004f);    // speeds up slightly, down to a floor
                 PhoneSession.Play2D(PhoneSynth.Tap, 0.6f);
                 // A full board is 15*20 = 300 cells, which leaves no free cell for PlaceFood.
-                if (worm.Count >= WormCols * WormRows) { GameOver(); return; }  // 到达就赢
+                if (worm.Count >= WormCols * WormRows) { GameOver(); return; }  // reaching it wins
                 PlaceFood();
             }
             else worm.RemoveAt(worm.Count - 1);
@@ -610,7 +610,7 @@ namespace CompanyPhone
                 // After game over, every segment is pushed 60% toward red.
                 if (state == State.Over) col = Color32.Lerp(col, new Color32(200, 60, 60, 255), 0.6f);
                 g.Rect(p.x * Cell, p.y * Cell, Cell - 1, Cell - 1, col);
-                if (head)   // 眼睛位置依赖方向
+                if (head)   // eye position depends on direction
                 {
                     var eye = new Color32(10, 20, 15, 255);
                     // With Cell 6, moving right puts both eyes at column +3 in rows +1 and +3.
@@ -631,7 +631,7 @@ namespace CompanyPhone
 
         #endregion
 
-        #region —— 奔跑者
+        #region —— Runner
 
         /// <summary>
         /// The runner starts at 45 px/s, and the first obstacle arrives after 1.2 s.
@@ -653,7 +653,7 @@ namespace CompanyPhone
         {
             if (game != GameScores.Runner) return;
             if (state != State.Playing) { Begin(); return; }
-            if (runY > 0.01f) return;                       // 双跳等于没起跳
+            if (runY > 0.01f) return;                       // no jumping again in mid-air
             // An upward speed of 118 px/s against 300 px/s² of gravity gives an apex of about
             // 118²/600 ≈ 23 px and about 0.79 s in the air.
             runVel = 118f;
@@ -763,7 +763,7 @@ namespace CompanyPhone
             for (int i = -1; i < 12; i++)
                 g.Rect(Mathf.RoundToInt(i * 12 - groundScroll), 70, 6, 1, new Color32(70, 76, 90, 255));
 
-            // 障碍
+            // obstacles
             foreach (var o in obstacles)
             {
                 GetObstacleBox(o, out float ox0, out float ox1, out float oy0, out float oy1);
@@ -803,7 +803,7 @@ namespace CompanyPhone
 
         #endregion
 
-        #region —— 像素画布
+        #region —— Pixel canvas
 
         /// <summary>
         /// Keeps a CPU-side Color32 array the size of the texture. Drawing writes into the array,
@@ -863,7 +863,7 @@ namespace CompanyPhone
 
         #endregion
 
-        #region —— 输入
+        #region —— Input
 
         /// <summary>
         /// Reports a press as true, and a release or the pointer leaving as false, so dragging off

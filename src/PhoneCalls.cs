@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace CompanyPhone
 {
-    // 通話の状態管理。シーン遷移で消える一時的な状態をまとめて持つ。
+    // Call state. Holds together the temporary state that a scene change clears.
     internal static class PhoneCalls
     {
         /// <summary>
@@ -22,10 +22,10 @@ namespace CompanyPhone
         /// </summary>
         internal static readonly List<CallLogEntry> Log = new List<CallLogEntry>();
 
-        // 未確認の不在着信数
+        // Number of missed calls not yet seen
         internal static int MissedUnseen;
 
-        // 発信していて返事を待っている状態
+        // Dialling and waiting for an answer
         internal static bool Pending => PendingSince >= 0f;
         /// <summary>
         /// A negative value means no dial is waiting. Dial stores Time.time here, and Tick,
@@ -35,7 +35,7 @@ namespace CompanyPhone
 
         internal static int PendingNumber;
 
-        // 直近に終了した通話
+        // The most recently ended call
         internal static CallInfo LastEnded;
         internal static float LastEndedAt = -100f;
 
@@ -50,7 +50,7 @@ namespace CompanyPhone
 
         private static int Me => MyPhone.Me;
 
-        // 自分が出られる/すでに通話中の回線
+        // The line I can answer or am already on
         internal static CallInfo MyCall()
         {
             int me = Me;
@@ -62,14 +62,14 @@ namespace CompanyPhone
                 // Of the non-ended calls involving this player, an Active one wins over a Ringing
                 // one. Otherwise the first call met in dictionary order is kept.
                 if (c.State == CallState.Ended || !c.Involves(me)) continue;
-                // 保留中が2件あることは無い見込みだが、アクティブを優先
+                // Two pending calls are not expected, but an active one wins
                 if (best == null || (c.State == CallState.Active && best.State != CallState.Active))
                     best = c;
             }
             return best;
         }
 
-        // 鳴っている着信
+        // The incoming call that is ringing
         internal static CallInfo IncomingForMe()
         {
             int me = Me;
@@ -81,7 +81,7 @@ namespace CompanyPhone
             return null;
         }
 
-        // 指定の相手へ鳴っている着信
+        // The incoming call ringing for the given player
         internal static CallInfo IncomingFor(int player)
         {
             foreach (CallInfo c in PhoneClient.Calls.Values)
@@ -89,7 +89,7 @@ namespace CompanyPhone
             return null;
         }
 
-        // 指定の相手に関係する回線
+        // The line that involves the given player
         internal static CallInfo CallOf(int player)
         {
             // Returns the first non-ended call involving the player in dictionary order. Unlike
@@ -99,7 +99,7 @@ namespace CompanyPhone
             return null;
         }
 
-        // すでに通話中の相手か
+        // Whether the player is already in a call
         internal static bool IsInActiveCall(int player)
         {
             foreach (CallInfo c in PhoneClient.Calls.Values)
@@ -108,7 +108,7 @@ namespace CompanyPhone
         }
 
         // ================================================================
-        // 発信（番号を「押す」）
+        // Dialling ("pressing" a number)
         // ================================================================
 
         internal static bool Dial(int number)
@@ -144,7 +144,7 @@ namespace CompanyPhone
             return true;
         }
 
-        // 発信を中断する（サーバーから終了通知が来るか、自分で切った時）
+        // Stops dialling (when the server reports the end, or when we hang up ourselves)
         internal static void CancelPending()
         {
             // Only the local waiting state and the ringback are cleared; no message goes to the
@@ -156,7 +156,7 @@ namespace CompanyPhone
         }
 
         // ================================================================
-        // 操作（サーバーへ依頼するだけ）
+        // Actions (these only ask the server)
         // ================================================================
 
         internal static void Answer(CallInfo c)
@@ -189,7 +189,7 @@ namespace CompanyPhone
             PhoneNet.ToServer(Op.CallVideo, w => { w.Write(id); w.Write(on); });
         }
 
-        // スピーカー
+        // Speaker
         internal static void SetSpeaker(CallInfo c, bool on)
         {
             if (c == null) return;
@@ -197,7 +197,7 @@ namespace CompanyPhone
             PhoneNet.ToServer(Op.CallSpeaker, w => { w.Write(id); w.Write(on); });
         }
 
-        // サーバーからの状態通知。記憶に残し、関係者なら音や画面を更新する。
+        // A state report from the server. Stores it and, if we are involved, updates sounds and screens.
         internal static void OnCallUpdate(CallInfo c)
         {
             // old is the previous copy of this call, or null if this client had not seen it. Every
@@ -300,12 +300,12 @@ namespace CompanyPhone
         }
 
         // ================================================================
-        // 毎フレームの確認
+        // Per-frame checks
         // ================================================================
 
         internal static void Tick()
         {
-            // 自分の発信が相手で鳴っている間、または返事を待っている間はリングバックを鳴らす
+            // Plays the ringback while our call rings at the other end or while we wait for an answer
             bool ring = false;
             int me = Me;
             // The caller hears ringback while any call it placed is Ringing.
@@ -316,7 +316,7 @@ namespace CompanyPhone
             if (Pending && Time.time - PendingSince > 0.4f) ring = true;
             PhoneSession.SetRingback(ring);
 
-            // 返事が来ない発信は諦める
+            // Gives up on a call that gets no answer
             if (Pending && Time.time - PendingSince > 8f)
             {
                 // After 8 s with no update, the dial is dropped with the error tone. Its outgoing
@@ -328,7 +328,7 @@ namespace CompanyPhone
         }
 
         // ================================================================
-        // 表示用のヘルパー
+        // Display helpers
         // ================================================================
 
         internal static string PlayerName(int playerIndex)
@@ -351,7 +351,7 @@ namespace CompanyPhone
             return idx >= 0 ? PlayerName(idx) : PhoneNumbers.Format(number);
         }
 
-        // 相手の名前。見えないなら番号
+        // The other party's name, or the number if it is not known
         internal static string OtherName(CallInfo c)
         {
             int idx = c.Other(Me);

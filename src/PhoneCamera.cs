@@ -14,8 +14,8 @@ using UnityEngine.Rendering.HighDefinition;
 
 namespace CompanyPhone
 {
-    // カメラと写真。常時あるカメラは重いので、カメラアプリを開いている時だけ動かす。
-    // ズームはワールドの視界そのものを狭めない。写真に写る範囲だけ F.O.V を狭める。
+    // Camera and photos. A camera that is always on is costly, so it only runs while the camera app is open.
+    // Zoom does not narrow the view of the world itself; it narrows the F.O.V only for what the photo takes.
     internal sealed class PhoneCamera : MonoBehaviour
     {
         /// <summary>
@@ -27,14 +27,14 @@ namespace CompanyPhone
         internal const float SelfieMinZoom = 0.39f;
         internal const float SelfieMaxZoom = 1.8f;
 
-        // 自撮りのレンズは腕を伸ばしたくらいの距離に置く。ズームはその距離を伸び縮みさせる。
+        // The selfie lens sits about an outstretched arm away. Zoom stretches and shrinks that distance.
         private const float SelfieDistance = 0.62f;
 
         private Rig main;
         private Rig call;
-        private RenderTexture rt;         // 写真・プレビュー用
-        private RenderTexture callRt;     // ビデオ通話用
-        private RenderTexture viewRt;     // 相手に見せる自分の視界
+        private RenderTexture rt;         // for photos and the preview
+        private RenderTexture callRt;     // for video calls
+        private RenderTexture viewRt;     // our own view, shown to the other party
         private Light flashLight;
         /// <summary>
         /// This is the next unscaled time at which LateUpdate may redraw the preview.
@@ -47,7 +47,7 @@ namespace CompanyPhone
         private bool renderFailed;
         private bool callFailed;
 
-        private static int excludedLayers;        // Ignore Raycast / UI / HelmetVisor：一度だけ求める
+        private static int excludedLayers;        // Ignore Raycast / UI / HelmetVisor: looked up once
         private static bool excludedLayersSet;
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace CompanyPhone
         internal bool VideoMode { get; private set; }
         internal float Zoom { get; private set; } = 1f;
 
-        // 撮影中だけ隠す手持ち品のレンダラー
+        // Renderers of the held item, hidden only while shooting
         private readonly List<Renderer> hiddenTemp = new List<Renderer>();
 
         internal RenderTexture PreviewTexture => rt;
@@ -86,7 +86,7 @@ namespace CompanyPhone
             t = null;
         }
 
-        // プレイヤーのカメラ設定を写したリグを作る。
+        // Makes a rig that copies the player's camera settings.
         private Rig CreateRig(string name, PlayerControllerB player)
         {
             Camera source = player.gameplayCamera;
@@ -105,7 +105,7 @@ namespace CompanyPhone
             rig.Data.antialiasing = HDAdditionalCameraData.AntialiasingMode.FastApproximateAntialiasing;
             rig.Data.allowDynamicResolution = false;
 
-            // 除外する層は写さない
+            // Excluded layers are not drawn
             rig.Cam.cullingMask = source.cullingMask & ~ExcludedLayers;
             rig.Cam.nearClipPlane = 0.02f;
             rig.Cam.farClipPlane = Mathf.Max(100f, source.farClipPlane);
@@ -120,7 +120,7 @@ namespace CompanyPhone
             PlayerControllerB player = MyPhone.Local;
             if (player == null || player.gameplayCamera == null) return false;
 
-            // 写真の解像度は設定から（縦長 9:16）
+            // The photo resolution comes from the settings (portrait, 9:16)
             int height = Mathf.Clamp(PhoneConfig.PhotoHeight.Value, 320, 2048);
             // The width is 9/16 of the height, rounded to an even number. A height of 1280 gives
             // 720; a height of 1000 gives 562.5 / 2 = 281.25, which rounds to 281 and gives 562.
@@ -138,7 +138,7 @@ namespace CompanyPhone
                     flashLight.transform.localRotation = Quaternion.identity;
                     // A spot flashlight gets a spot angle of at least 110 degrees.
                     if (flashLight.type == LightType.Spot) flashLight.spotAngle = Mathf.Max(flashLight.spotAngle, 110f);
-                    // 真っ暗でも撮れるように明るくする
+                    // Bright enough to take pictures even in pitch darkness
                     var data = flashLight.GetComponent<HDAdditionalLightData>();
                     // The brightness boost goes to HDAdditionalLightData when the light has one,
                     // and to Light.intensity otherwise. The light then starts disabled, and
@@ -149,7 +149,7 @@ namespace CompanyPhone
                 }
             }
 
-            // 設定が変わったら作り直す
+            // Rebuilt when the settings change
             if (rt == null || rt.height != height || rt.width != width)
             {
                 // The texture is rebuilt whenever its size no longer matches the configured
@@ -185,7 +185,7 @@ namespace CompanyPhone
         }
 
         // ================================================================
-        // カメラアプリ
+        // Camera app
         // ================================================================
 
         internal void Enter()
@@ -219,7 +219,7 @@ namespace CompanyPhone
             PhoneUI.Instance?.Toast(Selfie ? Loc.Get("cam.selfie") : Loc.Get("cam.rear"));
         }
 
-        // 動画モードではライト、写真モードではフラッシュ
+        // The light in video mode, the flash in photo mode
         internal bool LightOn => VideoMode ? MyPhone.Flashlight : Flash;
 
         internal void ToggleLight()
@@ -290,7 +290,7 @@ namespace CompanyPhone
             }
             if (Time.unscaledTime < nextRender) return;
 
-            // プレビューは毎秒 24 枚まで
+            // The preview is drawn at most 24 times a second
             nextRender = Time.unscaledTime + 1f / 24f;
             // The time limit uses unscaledTime, so the 24-per-second cap holds whatever the time
             // scale is.
@@ -298,7 +298,7 @@ namespace CompanyPhone
         }
 
         // ================================================================
-        // 撮影
+        // Shooting
         // ================================================================
 
         private static void Place(Camera cam, PlayerControllerB player, bool selfie, float zoom)
@@ -306,7 +306,7 @@ namespace CompanyPhone
             Transform head = player.gameplayCamera.transform;
             if (!selfie)
             {
-                // 通常は視点から少し前に置き、ズームで視野角を狭める
+                // Normally placed a little ahead of the eye; zoom narrows the field of view
                 cam.transform.SetPositionAndRotation(head.position + head.forward * 0.08f, head.rotation);
                 // The field of view is 76/zoom, clamped to 9.5–120. Zoom 2 gives 38 degrees, zoom
                 // 8 gives 9.5, and zoom 0.5 would give 152 but is held at 120.
@@ -314,14 +314,14 @@ namespace CompanyPhone
                 return;
             }
 
-            // 自撮り　おおむね腕を伸ばした距離から自分のほうを向く
+            // Selfie: faces back at the player from about an arm's length away
             Vector3 origin = head.position;
             Vector3 look = head.forward;
             // Selfie zoom changes distance rather than field of view. Zoom 1 puts the lens at 0.62
             // m, 1.8 at about 0.34 m and 0.39 at about 1.59 m.
             float near = SelfieDistance / Mathf.Max(0.1f, zoom);
 
-            // 正面が壁なら、壁のこちらまで引き戻す（自撮りは壁を透かして撮れるものではない）
+            // If a wall is in front, pulls back to this side of it (a selfie cannot see through walls)
             int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : 1;
             // The ray reaches 0.15 m past the lens. A hit pulls the lens to 0.12 m short of the
             // wall, kept within 0.2 m and the zoom distance; for example, a wall at 0.5 m with
@@ -361,7 +361,7 @@ namespace CompanyPhone
             }
         }
 
-        // リグで一枚描く。light は描く間だけ点ける
+        // Draws one image with the rig. The light is on only while drawing
         private bool RenderInto(Rig rig, RenderTexture target, bool selfie, float zoom, Light light)
         {
             PlayerControllerB player = MyPhone.Local;
@@ -373,14 +373,14 @@ namespace CompanyPhone
             cam.targetTexture = target;
             // The aspect comes from the target so that 9:16 textures are not stretched.
             cam.aspect = target.width / (float)target.height;
-            // 除外する層は毎回外す
+            // Excluded layers are taken out every time
             cam.cullingMask = player.gameplayCamera.cullingMask & ~ExcludedLayers;
 
-            // 自撮りでは自分のアバターを見えるようにする
+            // In a selfie, the player's own avatar is made visible
             PhoneAvatar selfieFace = selfie ? PhoneAvatar.For(MyPhone.Me) : null;
 
             hiddenTemp.Clear();
-            // 手に持っている物は写さない
+            // The item in hand is not drawn
             GrabbableObject held = player.currentlyHeldObjectServer;
             if (held != null)
             {
@@ -421,7 +421,7 @@ namespace CompanyPhone
             }
         }
 
-        // ビデオ通話用（写真の表示より小さくてよい）。同じ側のプレビューがあればそれを縮めて使う。
+        // For video calls (may be smaller than the photo view). A preview from the same side is shrunk and used if there is one.
         internal RenderTexture RenderCall(bool front, int height)
         {
             if (callFailed || !EnsureCall(height)) return null;
@@ -445,7 +445,7 @@ namespace CompanyPhone
 
         internal RenderTexture CallTexture => callRt;
 
-        // ビデオ通話で相手に見せる自分の視界を縮小コピーする
+        // Makes a shrunk copy of our own view to show the other party in a video call
         internal RenderTexture RenderView(int height)
         {
             PlayerControllerB player = MyPhone.Local;
@@ -479,8 +479,8 @@ namespace CompanyPhone
             return viewRt;
         }
 
-        // 2 倍ずつ段階的にフィルタを頼るため、半分より下げてもモアレが残りにくい。
-        // 一時テクスチャはすぐ返す。
+        // Steps down by halves so the filter does the work, which leaves little moire even below half size.
+        // Temporary textures are given back at once.
         private static void Downscale(Texture src, RenderTexture dst)
         {
             RenderTexture old = RenderTexture.active;
@@ -534,7 +534,7 @@ namespace CompanyPhone
             RenderMain(Flash);
             if (renderFailed || rt == null) return;
 
-            // 画面に見えているのと同じ画像が保存される
+            // The same image as the one on the screen is saved
             RenderTexture old = RenderTexture.active;
             Texture2D shot = null;
             try
@@ -562,7 +562,7 @@ namespace CompanyPhone
             PhoneClient.SendPhotoTaken(Flash);
             if (item != null) PhoneUI.Instance?.OnPhotoTaken(item);
 
-            // 撮った直後は次の描画を入れない
+            // No new preview is drawn right after a shot
             nextRender = Time.unscaledTime + 0.15f;
         }
 
