@@ -145,8 +145,8 @@ namespace CompanyPhone
             UIK.Fill(composePage);
             UIK.Fill(UIK.Box(composePage, "Bg", UIK.Bg).rectTransform);
 
-            RectTransform ch2 = UIK.Header(composePage, Loc.Get("feed.new"), out _, 54);
-            Button pick = UIK.Btn(ch2, "Pick", UIK.Card2, 18, () => PickMedia(), false);
+            RectTransform ch = UIK.Header(composePage, Loc.Get("feed.new"), out _, 54);
+            Button pick = UIK.Btn(ch, "Pick", UIK.Card2, 18, () => PickMedia(), false);
             RectTransform pickRt = pick.transform as RectTransform;
             pickRt.anchorMin = pickRt.anchorMax = new Vector2(0.5f, 1);
             pickRt.pivot = new Vector2(0.5f, 1);
@@ -171,13 +171,13 @@ namespace CompanyPhone
 
             UIK.Fill(UIK.Box(composePick.transform, "Shade", new Color(0, 0, 0, 0)).rectTransform);
 
-            captionInput = PhoneTextField.Create(ch2, Loc.Get("feed.caption"), 18, true);
+            captionInput = PhoneTextField.Create(ch, Loc.Get("feed.caption"), 18, true);
             captionInput.MaxLength = Feed.MaxCaption;
             // The caption sits at y 418, just below the pick frame (14 + 390 = 404). The post
             // button follows at 542 (418 + 110 + 14).
             UIK.Row(captionInput.transform as RectTransform, 418, 110, 16, 16);
 
-            postButton = UIK.TextBtn(ch2, Loc.Get("feed.post"), 21,
+            postButton = UIK.TextBtn(ch, Loc.Get("feed.post"), 21,
                 PhoneAssets.Hex("e14b7d"), Color.white, 18, DoPost);
             UIK.Row(postButton.transform as RectTransform, 542, 58, 16, 16);
             // Kept so UpdatePostButton can switch the label between post and uploading text.
